@@ -273,7 +273,7 @@ namespace GalneNia
                                     }
                                     else
                                     {
-                                        Main.m_MainInstance.GetSolutionSettings().F5Behavior = (int)f5_behavior_type.f5_use_default;
+                                        Main.m_MainInstance.GetSolutionSettings().F5Behavior = (int)f5_behavior_type.f5_default;
                                     }
                                 }
 

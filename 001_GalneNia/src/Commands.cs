@@ -209,7 +209,7 @@ namespace GalneNia
             //
 
             int index = 6;
-            if (Main.m_MainInstance.GetVSVersion() >= Main.VSVersion.VSVersion2005)
+            if (Main.m_MainInstance.GetVSVersion() >= Main.vs_versions.ecVS80)
                 index = 7; // VS2005+ Menu is larger
 
             try
@@ -535,7 +535,7 @@ namespace GalneNia
                     icon,
                     ref contextGUIDS,
                     (int)EnvDTE.vsCommandStatus.vsCommandStatusSupported + (int)EnvDTE.vsCommandStatus.vsCommandStatusEnabled,
-                    (int)EnvDTE.vsCommandStyle.vsCommandStylePictAndText,
+                    (int)EnvDTE80.vsCommandStyle.vsCommandStylePictAndText,
                     EnvDTE80.vsCommandControlType.vsCommandControlTypeButton);
             }
             catch (Exception e)
@@ -544,6 +544,53 @@ namespace GalneNia
             }
 
             Logger.GetInstance().LogInfo1("Commands.AddCommand - EXIT");
+        }
+
+        /// <summary>
+        /// Adds a control of the command to the add-in's menu (or its Help submenu), to popup when
+        /// given (project commands also to the multi-project popup) and to the toolbar.
+        /// </summary>
+        private void AddCommandControls(string name, string caption, CommandBar popup, bool beginGroup, bool onToolbar, string tooltip, bool inHelpMenu)
+        {
+            Logger.GetInstance().LogInfo1("Commands.AddCommandControls - name = " + name);
+
+            List<CommandBar> commandBars = new List<CommandBar>();
+            commandBars.Add(inHelpMenu ? m_SubMenuBar : m_MenuBar);
+            if (popup != null)
+            {
+                commandBars.Add(popup);
+            }
+            if (popup != null && popup == m_ProjectPopup)
+            {
+                commandBars.Add(m_SelectionPopup);
+            }
+            if (onToolbar && m_Toolbar != null)
+            {
+                commandBars.Add(m_Toolbar);
+            }
+
+            foreach (CommandBar commandBar in commandBars)
+            {
+                try
+                {
+                    Command command = m_Commands2.Item(m_CommandPrefix + name, -1);
+                    CommandBarControl control = (CommandBarControl)command.AddControl(commandBar, commandBar.Controls.Count + 1);
+                    control.Caption = caption;
+                    control.TooltipText = tooltip;
+                    control.BeginGroup = beginGroup;
+                    m_CommandBarControls.Add(control);
+                    if (name == m_StartDebugging)
+                    {
+                        m_StartDebuggingControls.Add(control);
+                    }
+                }
+                catch (Exception e)
+                {
+                    Logger.GetInstance().LogError("Error: AddCommandControls failed for " + name + ": " + e.Message);
+                }
+            }
+
+            Logger.GetInstance().LogInfo1("Commands.AddCommandControls - EXIT");
         }
 
         private void DeleteCommandBar(string commandbar)
@@ -737,7 +784,7 @@ namespace GalneNia
                 m_Toolbar.Position = (MsoBarPosition)subKey.GetValue("Position", MsoBarPosition.msoBarTop);
                 // Left and Top are stored and restored only for versions before 2005. Newer
                 // versions use RowIndex and Position only.
-                if (Main.m_MainInstance.GetVSVersion() < Main.VSVersion.VSVersion2005)
+                if (Main.m_MainInstance.GetVSVersion() < Main.vs_versions.ecVS80)
                 {
                     m_Toolbar.Left = (int)subKey.GetValue("Left", 0);
                     m_Toolbar.Top = (int)subKey.GetValue("Top", 0);
@@ -771,7 +818,7 @@ namespace GalneNia
             subKey.SetValue("Visible", m_Toolbar.Visible ? 1 : 0, RegistryValueKind.DWord);
             subKey.SetValue("Enabled", m_Toolbar.Enabled ? 1 : 0, RegistryValueKind.DWord);
             subKey.SetValue("Position", (int)m_Toolbar.Position, RegistryValueKind.DWord);
-            if (Main.m_MainInstance.GetVSVersion() < Main.VSVersion.VSVersion2005)
+            if (Main.m_MainInstance.GetVSVersion() < Main.vs_versions.ecVS80)
             {
                 subKey.SetValue("Left", m_Toolbar.Left, RegistryValueKind.DWord);
                 subKey.SetValue("Top", m_Toolbar.Top, RegistryValueKind.DWord);

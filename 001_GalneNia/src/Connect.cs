@@ -74,7 +74,7 @@ namespace GalneNia
                 return;
 
             m_Main = new Main();
-            m_Main.OnConnection(m_DTE, connectMode == ext_ConnectMode.ext_cm_Startup);
+            m_Main.OnConnection(m_DTE, connectMode == ext_ConnectMode.ext_cm_Startup || connectMode == ext_ConnectMode.ext_cm_UISetup);
             Logger.GetInstance().LogInfo1("GalneNia v" + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString());
 
             // mSetup is static, so once a UISetup connect has created the commands, a later

@@ -27,6 +27,57 @@ namespace GalneNia
             return m_Open;
         }
 
+        public Events(EnvDTE.DTE dte)
+        {
+            Logger.GetInstance().LogInfo1("Events.Events - ENTER");
+            m_DTE = dte;
+            EnvDTE.Events events = m_DTE.Events;
+            m_DTEEvents = events.DTEEvents;
+            m_BuildEvents = events.BuildEvents;
+            m_SolutionEvents = events.SolutionEvents;
+            m_SelectionEvents = events.SelectionEvents;
+            m_CommandEvents = events.get_CommandEvents("{00000000-0000-0000-0000-000000000000}", 0);
+            m_DebuggerEvents = events.DebuggerEvents;
+
+            m_DTEEvents.OnStartupComplete += OnStartupComplete;
+            m_BuildEvents.OnBuildBegin += OnBuildBegin;
+            m_BuildEvents.OnBuildDone += OnBuildDone;
+            m_SolutionEvents.Opened += Opened;
+            m_SolutionEvents.AfterClosing += AfterClosing;
+            m_SolutionEvents.Renamed += Renamed;
+            m_SolutionEvents.QueryCloseSolution += QueryCloseSolution;
+            m_SolutionEvents.ProjectAdded += ProjectAdded;
+            m_SolutionEvents.ProjectRemoved += ProjectRemoved;
+            m_SelectionEvents.OnChange += OnChange;
+            m_CommandEvents.BeforeExecute += BeforeExecute;
+            m_DebuggerEvents.OnEnterBreakMode += OnEnterBreakMode;
+            m_DebuggerEvents.OnEnterDesignMode += OnEnterDesignMode;
+            m_DebuggerEvents.OnEnterRunMode += OnEnterRunMode;
+            m_DebuggerEvents.OnContextChanged += OnContextChanged;
+            Logger.GetInstance().LogInfo1("Events.Events - EXIT");
+        }
+
+        public void CleanUp()
+        {
+            Logger.GetInstance().LogInfo1("Events.CleanUp - ENTER");
+            m_DTEEvents.OnStartupComplete -= OnStartupComplete;
+            m_BuildEvents.OnBuildBegin -= OnBuildBegin;
+            m_BuildEvents.OnBuildDone -= OnBuildDone;
+            m_SolutionEvents.Opened -= Opened;
+            m_SolutionEvents.AfterClosing -= AfterClosing;
+            m_SolutionEvents.Renamed -= Renamed;
+            m_SolutionEvents.QueryCloseSolution -= QueryCloseSolution;
+            m_SolutionEvents.ProjectAdded -= ProjectAdded;
+            m_SolutionEvents.ProjectRemoved -= ProjectRemoved;
+            m_SelectionEvents.OnChange -= OnChange;
+            m_CommandEvents.BeforeExecute -= BeforeExecute;
+            m_DebuggerEvents.OnEnterBreakMode -= OnEnterBreakMode;
+            m_DebuggerEvents.OnEnterDesignMode -= OnEnterDesignMode;
+            m_DebuggerEvents.OnEnterRunMode -= OnEnterRunMode;
+            m_DebuggerEvents.OnContextChanged -= OnContextChanged;
+            Logger.GetInstance().LogInfo1("Events.CleanUp - EXIT");
+        }
+
         ///////////////////////////////////////////////////////////////////////
         //
         // BuildEvents

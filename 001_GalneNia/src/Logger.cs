@@ -13,6 +13,15 @@ namespace GalneNia
     /// </summary>
     class Logger
     {
+        public enum LEVEL
+        {
+            OFF = 0,
+            LOG_ERRORS = 1,
+            LOG_WARNINGS = 2,
+            LOG_INFO1 = 3,
+            LOG_INFO2 = 4
+        }
+
         static private Logger m_LoggerInstance = null;
         /// <summary>
         /// A named mutex, so appends to the same log file are serialized across all processes that

@@ -10,6 +10,8 @@ using System.Diagnostics;
 using System.Threading;
 using Microsoft.Win32;
 using System.Collections.Generic;
+using Process = System.Diagnostics.Process;
+using Thread = System.Threading.Thread;
 
 namespace GalneNia
 {
@@ -191,8 +193,8 @@ namespace GalneNia
         }
 
         /// <summary>
-        /// Only a startup connection builds the IDE state. When startup is false, m_Commands stays
-        /// null and every member that uses it cannot run.
+        /// Only a startup or UI setup connection builds the IDE state. For any other connection
+        /// m_Commands stays null and every member that uses it cannot run.
         /// </summary>
         public void OnConnection(DTE dte, bool startup)
         {

@@ -1,7 +1,6 @@
 using System;
 using Microsoft.Win32;
 using System.IO;
-using GalneNia.OldUIClasses;
 using EnvDTE80;
 using System.Collections.Generic;
 
@@ -653,7 +652,7 @@ namespace GalneNia
                         break;
                 }
                 // VS 2013-16 offers 32 and 64-bit MSBuild.exe; we want the former.
-                if (version >= Main.vs_versions.ecVS130)
+                if (version >= Main.vs_versions.ecVS120)
                 {
                     // The 32-bit value may hold a $(Registry:...) indirection instead of a plain
                     // path, so it is passed through Evaluate.
