@@ -32,6 +32,12 @@ namespace NDde.Client
         public void Connect()
         {
             string portFile = DdeChannel.PortFile(m_Service, m_Topic);
+            // Mono's Process.WaitForInputIdle does not wait for a newly started server, so one that
+            // is still starting gets a few seconds to register.
+            for (int wait = 0; wait < 30 && !File.Exists(portFile); wait++)
+            {
+                System.Threading.Thread.Sleep(100);
+            }
             if (!File.Exists(portFile))
             {
                 throw new InvalidOperationException("The client failed to connect: no server for " + m_Service + "|" + m_Topic + ".");

@@ -1,0 +1,41 @@
+using System.IO;
+using Xunit;
+
+namespace GalneNia.Tests
+{
+    /// <summary>Accelerated builds run from the stand-in through the build tools' stand-ins.</summary>
+    [Collection("IDE")]
+    public class BuildTests
+    {
+        [Fact]
+        public void BuildRunsTheSettingsCommandLineAndReportsEachMessage()
+        {
+            IdeRun ide = new IdeRun();
+            string solution = ide.MakeSolution();
+            string anno = IdeRun.Win(ide.In("anno.xml"));
+            ide.Run("OpenSolution " + solution, "Set ClusterManager = localhost:8030", "Set AddEmakeRootsAutomatically = false",
+                "Set MonitorBuild = false", "Set VirtualizeToolchain = false", "Set Root = " + IdeRun.Win(ide.Folder),
+                "Set BuildLabel = nightly run", "Set BuildClass = ci", "Set Resource = big", "Set AnnotationFile = " + anno,
+                "Set AnnotationDetail = file,registry", "Set MaxAgents = 3", "Set RegistryRoot = HKEY_CURRENT_USER\\Software\\Test",
+                "Set ExcludeEnv = SECRET", "Set EMakeOptions = --emake-debug=j", "Set EnvironmentalVariables = FOO=bar",
+                "BuildSolutionEA", "SaveOutputPane " + IdeRun.Win(ide.In("out.txt")));
+
+            string batch = File.ReadAllText(ide.In("App_ec.bat"));
+            Assert.Contains("set FOO=bar", batch);
+            Assert.Contains(" --emake-cm=localhost:8030 ", batch);
+            Assert.Contains(" --emake-root=" + IdeRun.Win(ide.Folder) + " ", batch);
+            Assert.Contains(" --emake-build-label=\"nightly run\" --emake-class=ci --emake-resource=big --emake-annofile=" + anno, batch);
+            Assert.Contains(" --emake-annodetail=basic,file,registry --emake-jobcache=cl --emake-maxagents=3", batch);
+            Assert.Contains(" --emake-reg-roots=HKEY_CURRENT_USER\\Software\\Test --emake-exclude-env=SECRET --emake-debug=j ", batch);
+            Assert.Contains(" /t:build /p:Configuration=Debug,Platform=\\\"Any CPU\\\"", batch);
+            Assert.True(File.Exists(ide.In("anno.xml")));
+
+            string output = File.ReadAllText(ide.In("out.txt"));
+            Assert.Contains("error CS0029", output);
+            Assert.Contains("1 error(s), 1 warning(s)", output);
+            Assert.DoesNotContain("without acceleration", output);
+            Assert.Contains("Error List|Error|error CS0029: Cannot implicitly convert type 'int' to 'string' |" + IdeRun.Win(ide.In("App/Program.cs")) + "|6|20", ide.Dump);
+            Assert.Contains("Error List|Warning|warning CS0219: The variable 'unused' is assigned but its value is never used |" + IdeRun.Win(ide.In("App/Program.cs")) + "|5|13", ide.Dump);
+        }
+    }
+}
