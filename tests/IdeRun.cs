@@ -15,6 +15,7 @@ namespace GalneNia.Tests
 
         public readonly string Folder = TestSupport.MakeScratch("App");
         public readonly Dictionary<string, string> Environment = new Dictionary<string, string>();
+        public string Arguments = "";
         public string Dump = "";
         public string Log = "";
 
@@ -48,7 +49,7 @@ namespace GalneNia.Tests
         public void Run(params string[] script)
         {
             File.WriteAllLines(In("script.txt"), script);
-            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(Repo, "stubs/devenv/bin/Debug/net48/devenv.exe") + "\"");
+            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(Repo, "stubs/devenv/bin/Debug/net48/devenv.exe") + "\" " + Arguments);
             start.UseShellExecute = false;
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             start.EnvironmentVariables["DEVENV_ADDINS"] = Path.Combine(Repo, "001_GalneNia/bin/Debug/net48");
@@ -62,7 +63,7 @@ namespace GalneNia.Tests
             }
             using (Process process = Process.Start(start))
             {
-                if (!process.WaitForExit(240000))
+                if (!process.WaitForExit(120000))
                 {
                     process.Kill();
                     throw new TimeoutException("The Visual Studio stand-in did not close");

@@ -348,14 +348,8 @@ namespace GalneNia
             // einsight command
             if (command == command_type.emake_einsight)
             {
-                if (!Main.m_MainInstance.ShowWindow( mInsightPID))
-                {
-                    LaunchAcceleratorInsight(Main.m_MainInstance.GetSolutionSettings().IntegrateIDE, true);
-                }
-                else if (Main.m_MainInstance.GetSolutionSettings().IntegrateIDE)
-                {
-                    ShowToolWindow(true);
-                }
+                // A running viewer is brought up (and docked) and reloaded by the launch itself.
+                LaunchAcceleratorInsight(Main.m_MainInstance.GetSolutionSettings().IntegrateIDE, true);
                 return true;
             }
             else if (command == command_type.emake_settings)

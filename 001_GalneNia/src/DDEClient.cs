@@ -15,6 +15,8 @@ namespace GalneNia
 
         const int Timeout = 10000;
 
+        private bool m_Failed = false;
+
         public DDEClient(int pid)
         {
             // The topic carries the viewer's process id, so commands reach only the viewer
@@ -25,11 +27,15 @@ namespace GalneNia
         private void Execute(String command)
         {
             Logger.GetInstance().LogInfo1("DDEClient.Execute - command=" + command);
+            if (m_Failed)
+            {
+                return;
+            }
 
             try
             {
-                // If the server is not up, Connect throws. The command is then logged and dropped,
-                // never retried.
+                // If the server is not up, Connect throws. The failure is reported once, and later
+                // commands to this viewer are dropped until a new viewer gets a new client.
                 DdeClient _DdeClient = new DdeClient(ServiceName, TopicName);
                 EventListener _EventListener = new EventListener();
 
@@ -46,6 +52,8 @@ namespace GalneNia
             catch (Exception e)
             {
                 Logger.GetInstance().LogError("Error: Execute " + command + " failed: " + e.Message);
+                m_Failed = true;
+                Main.m_MainInstance.ShowMessageBox("Error communicating with Insight:" + e.Message, false);
             }
         }
 

@@ -145,8 +145,8 @@ namespace GalneNia
 
         public int GetNumberOfItems(Project project)
         {
-            // This also sets mProjectDir, which AddLocations reads as the base for relative
-            // locations. Each nested call overwrites it.
+            // mProjectDir only holds the project file here; AddRootsFromProject sets it to each
+            // project's folder before AddLocations reads it as the base for relative locations.
             mProjectDir = project.FullName;
             if (mProjectDir == null || mProjectDir.Length == 0)
             {
@@ -338,6 +338,7 @@ namespace GalneNia
                 projectDir = projectDir.Substring(0, index);
             }
             Logger.GetInstance().LogInfo1("projectDir = " + projectDir);
+            mProjectDir = projectDir;
             AddRootFromVariable("IntDir", projectDir);
             AddRootFromVariable("OutDir", projectDir);
             AddRootFromVariable("TargetDir", projectDir);

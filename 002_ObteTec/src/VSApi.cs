@@ -98,10 +98,15 @@ namespace ObteTec
 			var Configurations = SolutionBuild.SolutionConfigurations;
 
 			var active = SolutionBuild.ActiveConfiguration;
-			// The solution context is always taken from index 1 of the active solution
-			// configuration, whatever projectName is passed. The project name is not used to
-			// select the context.
+			// The project's own context of the active solution configuration, else the first one.
 			var Context = active.SolutionContexts.Item(1);
+			foreach (SolutionContext context in active.SolutionContexts)
+			{
+				if (Path.GetFileNameWithoutExtension(context.ProjectName) == projectName)
+				{
+					Context = context;
+				}
+			}
 			if (platform_only)
 			{
 				// Only the platform part is returned, for example "Win32", because the Platforms

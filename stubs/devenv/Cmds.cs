@@ -22,11 +22,16 @@ namespace DevEnv
         public Action<string> Run;          // the host's own command
         public IDTCommandTarget Target;     // an add-in's command
         public Func<bool> CanRun = () => true;
-        object bindings = new object[0];
+        object[] bindings = new object[0];
+        /// <summary>Key bindings ("Global::F5"): a key given to this command is taken from the others.</summary>
         public object Bindings
         {
             get => bindings;
-            set => bindings = value is string s ? new object[] { s } : value is Array a ? a.Cast<object>().ToArray() : new object[0];
+            set
+            {
+                bindings = value is string s ? new object[] { s } : value is Array a ? a.Cast<object>().ToArray() : new object[0];
+                foreach (var c in Shell.Cmds.List.Where(c => c != this)) c.bindings = c.bindings.Except(bindings).ToArray();
+            }
         }
         public DTE DTE => Shell.Dte;
         public void Delete() => Shell.Cmds.List.Remove(this);

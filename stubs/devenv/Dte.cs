@@ -95,8 +95,21 @@ namespace DevEnv
 
     public class ConfigImpl : Obj
     {
-        public string Name => (Shell.Sln.M?.Configs[Shell.Build.Active] ?? "Debug|Any CPU").Split('|')[0];
-        public string PlatformName => (Shell.Sln.M?.Configs[Shell.Build.Active] ?? "Debug|Any CPU").Split('|').Last();
+        public int I = Shell.Build.Active;
+        string Full => Shell.Sln.M?.Configs[I] ?? "Debug|Any CPU";
+        public string Name => Full.Split('|')[0];
+        public string PlatformName => Full.Split('|').Last();
+        /// <summary>Each project's configuration in this one (the .sln's ActiveCfg), by the project's unique name.</summary>
+        public SolutionContexts SolutionContexts => Coll.Make((Shell.Sln.M?.All ?? new List<ProjectImpl>()).Where(p => !p.IsFolder)
+            .Select(p => (object)Px.Make<SolutionContext>(new CtxImpl { ProjectName = p.Unique, Cfg = Shell.Sln.M.ProjectCfg(p, Full) })), o => ((SolutionContext)o).ProjectName, Proxy);
+        public DTE DTE => Shell.Dte;
+    }
+
+    public class CtxImpl : Obj
+    {
+        public string ProjectName, Cfg;
+        public string ConfigurationName => Cfg.Split('|')[0];
+        public string PlatformName => Cfg.Split('|').Last();
         public DTE DTE => Shell.Dte;
     }
 
@@ -111,6 +124,8 @@ namespace DevEnv
         public object startup;
         public DTE DTE => Shell.Dte;
         public SolutionConfiguration ActiveConfiguration => Px.Make<SolutionConfiguration2>(new ConfigImpl());
+        public SolutionConfigurations SolutionConfigurations => Coll.Make((Shell.Sln.M?.Configs ?? new List<string>())
+            .Select((c, i) => (object)Px.Make<SolutionConfiguration2>(new ConfigImpl { I = i })), o => ((SolutionConfiguration)o).Name, P);
         public object StartupProjects
         {
             get => startup ?? Shell.Sln.M?.All.Where(p => !p.IsFolder).Select(p => (object)p.Unique).Take(1).ToArray();
@@ -156,6 +171,23 @@ namespace DevEnv
         public void Stop(bool wait) => Enter(dbgDebugMode.dbgDesignMode, dbgEventReason.dbgEventReasonStopDebugging);
         public void Go(bool wait) => Enter(dbgDebugMode.dbgRunMode, dbgEventReason.dbgEventReasonGo);
         public void Break(bool wait) => Enter(dbgDebugMode.dbgBreakMode, dbgEventReason.dbgEventReasonUserBreak);
+
+        /// <summary>Debug.Start: in break mode continues; else builds the startup project first when it is out of
+        /// date and OnRunWhenOutOfDate says so (1 always, 4 prompt; 2 never), then runs. No process is started.</summary>
+        public void Start()
+        {
+            var p = CurrentMode != dbgDebugMode.dbgDesignMode ? null : Shell.Sln.M.All.FirstOrDefault(x => x.Unique == (Shell.Build.StartupProjects as Array)?.Cast<object>().FirstOrDefault() as string);
+            if (p != null && !Services.UpToDate(p))
+            {
+                int when = Convert.ToInt32(Shell.Props.Page("Environment", "ProjectsAndSolution").Item("OnRunWhenOutOfDate").Value);
+                var r = when == 2 ? DialogResult.No : when != 4 ? DialogResult.Yes
+                    : MessageBox.Show(Shell.Form, "This project is out of date:\n" + p.Name + "\n\nWould you like to build it?", "Microsoft Visual Studio", MessageBoxButtons.YesNoCancel);
+                if (r == DialogResult.Cancel) return;
+                if (r == DialogResult.Yes) Shell.Build.Run(vsBuildScope.vsBuildScopeProject, vsBuildAction.vsBuildActionBuild, new[] { p.Unique });
+            }
+            if (p != null) Shell.Out.Pane("Debug").OutputString("Debugging " + p.Name + ": " + (Win.Path(Services.Output(p)) ?? "never built") + "\r\n");
+            Go(false);
+        }
 
         public void Enter(dbgDebugMode mode, dbgEventReason why)
         {
@@ -219,6 +251,22 @@ namespace DevEnv
             if (!pages.TryGetValue(cat + "\\" + page, out d))
                 throw new ArgumentException("The property page " + cat + ", " + page + " is not in this Visual Studio stand-in");
             return Coll.Make(d.Keys.Select(k => (object)Px.Make<Property>(new PropImpl { D = d, Name = k })), o => ((Property)o).Name);
+        }
+
+        /// <summary>Tools > Options: Projects and Solutions, Build and Run, "On Run, when projects are out of date".</summary>
+        public void Show()
+        {
+            var d = pages["Environment\\ProjectsAndSolution"];
+            int[] values = { 1, 2, 4 };
+            var box = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Left = 12, Top = 32, Width = 270 };
+            box.Items.AddRange(new object[] { "Always build", "Never build", "Prompt to build" });
+            box.SelectedIndex = Math.Max(0, Array.IndexOf(values, Convert.ToInt32(d["OnRunWhenOutOfDate"])));
+            var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Left = 120, Top = 70 };
+            var cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, Left = 205, Top = 70 };
+            var f = new Form { Text = "Options", ClientSize = new System.Drawing.Size(295, 105), FormBorderStyle = FormBorderStyle.FixedDialog, AcceptButton = ok, CancelButton = cancel, StartPosition = FormStartPosition.CenterParent };
+            f.Controls.Add(new Label { Text = "On Run, when projects are out of date:", Left = 12, Top = 10, AutoSize = true });
+            f.Controls.AddRange(new Control[] { box, ok, cancel });
+            if (f.ShowDialog(Shell.Form) == DialogResult.OK) d["OnRunWhenOutOfDate"] = values[box.SelectedIndex];
         }
     }
 

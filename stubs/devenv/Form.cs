@@ -27,7 +27,8 @@ namespace DevEnv
         readonly TextBox cmdLog = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill };
         readonly TextBox cmdInput = new TextBox { Dock = DockStyle.Bottom };
         readonly Dictionary<WindowImpl, TabPage> pages = new Dictionary<WindowImpl, TabPage>();
-        readonly Timer idle = new Timer { Interval = 1000 };
+        readonly Timer idle = new Timer { Interval = 1000 }, outTimer = new Timer { Interval = 200 };
+        int shown;                              // characters of the active pane in outText
         public WindowImpl OutputWindow, ErrorWindow, CommandWindow, ExplorerWindow;
         int drawn = -1;
         bool selecting;
@@ -103,6 +104,8 @@ namespace DevEnv
             tree.AfterSelect += (s, e) => { if (!selecting && e.Action == TreeViewAction.ByKeyboard) Select(e.Node, false); };
             idle.Tick += (s, e) => RefreshUi(false);
             idle.Start();
+            outTimer.Tick += (s, e) => FlushPane();
+            outTimer.Start();
         }
 
         public string Title() => (Shell.Sln?.IsOpen == true ? Path.GetFileNameWithoutExtension(Win.Local(Shell.Sln.FullName)) + " - " : "") + "Microsoft Visual Studio"
@@ -112,6 +115,15 @@ namespace DevEnv
         {
             try { Shell.Cmds.Execute(command, args); }
             catch (Exception e) { MessageBox.Show(this, (e.InnerException ?? e).Message, "Microsoft Visual Studio"); }
+        }
+
+        /// <summary>F5 runs the command it is bound to (Command.Bindings "Global::F5").</summary>
+        protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
+        {
+            var c = keyData == Keys.F5 ? Shell.Cmds.List.FirstOrDefault(x => ((object[])x.Bindings).Contains("Global::F5")) : null;
+            if (c == null) return base.ProcessCmdKey(ref msg, keyData);
+            if (c.Enabled()) Run(c.Name, "");
+            return true;
         }
 
         // ---------- menus and toolbars, drawn from the command bars ----------
@@ -416,17 +428,20 @@ namespace DevEnv
         public void ShowPane(PaneImpl p)
         {
             paneBox.SelectedIndex = Shell.Out.Panes.IndexOf(p);
-            outText.Text = Tail(p);
+            ShowPaneIfActive(p);
             ShowWindow(OutputWindow);
         }
 
-        public void ShowPaneIfActive(PaneImpl p) { if (p == Shell.Out.Active) outText.Text = Tail(p); }
+        public void ShowPaneIfActive(PaneImpl p) { if (p == Shell.Out.Active) { outText.Text = Tail(p); shown = p.Text.Length; } }
         static string Tail(PaneImpl p) => p.Text.Length > 100000 ? p.Text.ToString(p.Text.Length - 100000, 100000) : p.Text.ToString();
-        public void Appended(PaneImpl p, string s)
+        /// <summary>The pane keeps all its text; five times a second the window gets what came since in one append, and shows
+        /// at most its last 200,000 characters (Mono's TextBox slows down past that, and when appended to line by line).</summary>
+        void FlushPane()
         {
-            if (p != Shell.Out.Active) return;
-            // The pane keeps all its text; the window shows its last 200,000 characters (Mono's TextBox slows down past that).
-            if (outText.TextLength + s.Length > 200000) ShowPaneIfActive(p); else outText.AppendText(s);
+            var p = Shell.Out.Active;
+            if (p == null || p.Text.Length == shown) return;
+            if (p.Text.Length < shown || outText.TextLength + p.Text.Length - shown > 200000) ShowPaneIfActive(p);
+            else { outText.AppendText(p.Text.ToString(shown, p.Text.Length - shown)); shown = p.Text.Length; }
         }
         public void SelectAllIfActive(PaneImpl p) { if (p == Shell.Out.Active) outText.SelectAll(); }
 

@@ -18,6 +18,6 @@ namespace DevEnv
     public interface IBars : CommandBars { }
     public interface IControl : CommandBarButton, CommandBarPopup { }
     public interface IColl : EnvDTE.Projects, EnvDTE.ProjectItems, EnvDTE.SelectedItems, EnvDTE.Properties,
-        EnvDTE.OutputWindowPanes, EnvDTE.Documents, CommandBarControls { }
+        EnvDTE.OutputWindowPanes, EnvDTE.Documents, EnvDTE.SolutionConfigurations, EnvDTE.SolutionContexts, CommandBarControls { }
     public interface ITextBuffer : VsTextBuffer, IVsTextLines { }
 }

@@ -115,12 +115,19 @@ namespace DevEnv
         public List<ProjectImpl> All = new List<ProjectImpl>();
         public List<ProjectImpl> Top = new List<ProjectImpl>();
         public List<string> Configs = new List<string>(); // "Debug|x64"
+        public Dictionary<string, string> ActiveCfg = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase); // "{GUID}.Debug|x86" -> "Debug|Win32"
+        public string ProjectCfg(ProjectImpl p, string cfg) => ActiveCfg.TryGetValue(p.Guid + "." + cfg, out var c) ? c : cfg;
 
         public static SolutionModel Read(string path)
         {
             var m = new SolutionModel { Path = Win.Path(System.IO.Path.GetFullPath(Win.Local(path))) };
             m.Dir = m.Path.Substring(0, m.Path.LastIndexOf('\\'));
-            var lines = File.ReadAllLines(Win.Local(m.Path));
+            // A project file opened on its own gets a solution that was never saved: it has no file name yet.
+            string file = m.Path.Substring(m.Dir.Length + 1), kind = file.EndsWith(".vcxproj") ? "{8BC9CEB8-8B4A-11D0-8D11-00A0C91BC942}" : "{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}";
+            bool sln = file.EndsWith(".sln", StringComparison.OrdinalIgnoreCase);
+            var lines = sln ? File.ReadAllLines(Win.Local(m.Path))
+                : new[] { "Project(\"" + kind + "\") = \"" + System.IO.Path.GetFileNameWithoutExtension(file) + "\", \"" + file + "\", \"{" + System.Guid.NewGuid() + "}\"" };
+            if (!sln) m.Path = "";
             var proj = new Regex("^Project\\(\"(\\{[^}]+\\})\"\\)\\s*=\\s*\"([^\"]*)\",\\s*\"([^\"]*)\",\\s*\"(\\{[^}]+\\})\"");
             var pair = new Regex("^\\s*(\\S[^=]*?)\\s*=\\s*(.*?)\\s*$");
             var nested = new List<KeyValuePair<string, string>>();
@@ -143,6 +150,7 @@ namespace DevEnv
                 var kv = pair.Match(l);
                 if (!kv.Success) continue;
                 if (section == "SolutionConfigurationPlatforms") { if (!m.Configs.Contains(kv.Groups[1].Value)) m.Configs.Add(kv.Groups[1].Value); }
+                else if (section == "ProjectConfigurationPlatforms" && kv.Groups[1].Value.EndsWith(".ActiveCfg")) m.ActiveCfg[kv.Groups[1].Value.Substring(0, kv.Groups[1].Value.Length - 10)] = kv.Groups[2].Value;
                 else if (section == "NestedProjects") nested.Add(new KeyValuePair<string, string>(kv.Groups[1].Value.ToUpperInvariant(), kv.Groups[2].Value.ToUpperInvariant()));
             }
             foreach (var p in m.All) Px.Make<Project>(p);

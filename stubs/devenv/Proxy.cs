@@ -33,7 +33,9 @@ namespace DevEnv
     public class Px : DispatchProxy
     {
         public Obj Target;
-        public static Control Ui;
+        static Control ui;
+        static System.Threading.Thread uiThread;
+        public static Control Ui { get => ui; set { ui = value; uiThread = System.Threading.Thread.CurrentThread; } }
         static readonly Dictionary<(Type, MethodInfo), Func<object, object[], object>> Cache =
             new Dictionary<(Type, MethodInfo), Func<object, object[], object>>();
 
@@ -46,11 +48,18 @@ namespace DevEnv
             return p;
         }
 
+        /// <summary>A call from another thread runs on the UI thread. Visual Studio's UI thread takes such calls even
+        /// while it waits (a COM STA thread pumps in Process.WaitForExit, lock and the like); WinForms takes them only in
+        /// its message loop, so a call the UI thread leaves waiting while it is itself blocked runs on the calling thread.</summary>
         protected override object Invoke(MethodInfo m, object[] args)
         {
-            if (Ui != null && Ui.InvokeRequired && !Ui.IsDisposed)
-                return Ui.Invoke(new Func<object>(() => Call(m, args)));
-            return Call(m, args);
+            if (Ui == null || !Ui.InvokeRequired || Ui.IsDisposed) return Call(m, args);
+            int taken = 0;
+            var r = Ui.BeginInvoke(new Func<object>(() => System.Threading.Interlocked.Exchange(ref taken, 1) == 0 ? Call(m, args) : null));
+            while (!r.AsyncWaitHandle.WaitOne(250))
+                if ((uiThread.ThreadState & System.Threading.ThreadState.WaitSleepJoin) != 0 && System.Threading.Interlocked.Exchange(ref taken, 1) == 0)
+                    return Call(m, args);
+            return Ui.EndInvoke(r);
         }
 
         static readonly bool trace = Environment.GetEnvironmentVariable("DEVENV_TRACE") != null;

@@ -1,8 +1,11 @@
 // Stands in for the Visual Studio services the add-in and the Shell stand-in reach through the DTE's
 // OLE IServiceProvider: SVsTaskList (Error List), SVsUIShell (FindToolWindow), IVsUIShellOpenDocument,
-// IVsTextManager (go to a line) and SVsSolution. Each is handed out as a COM pointer.
+// IVsTextManager (go to a line), SVsSolution and SVsSolutionBuildManager (the up-to-date check). Each is
+// handed out as a COM pointer.
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio.TextManager.Interop;
@@ -24,6 +27,7 @@ namespace DevEnv
             if (g == typeof(IVsUIShellOpenDocument).GUID || g == typeof(SVsUIShellOpenDocument).GUID) return Px.Make<IVsUIShellOpenDocument>(new OpenDocImpl());
             if (g == typeof(VsTextManagerClass).GUID || g == typeof(SVsTextManager).GUID) return Px.Make<IVsTextManager>(new TextMgrImpl());
             if (g == typeof(SVsSolution).GUID) return Px.Make<IVsSolution>(new VsSolutionImpl());
+            if (g == typeof(SVsSolutionBuildManager).GUID) return Px.Make<IVsSolutionBuildManager>(new BuildMgrImpl());
             return null;
         }
 
@@ -129,7 +133,57 @@ namespace DevEnv
 
         public class VsSolutionImpl : Obj
         {
-            public int GetProjectOfUniqueName(string name, out IVsHierarchy h) { h = null; return E_FAIL; }
+            public int GetProjectOfUniqueName(string name, out IVsHierarchy h)
+            {
+                var p = Shell.Sln.M?.All.FirstOrDefault(x => !x.IsFolder && string.Equals(x.Unique, name, StringComparison.OrdinalIgnoreCase));
+                h = p == null ? null : Px.Make<IVsUIHierarchy>(new HierImpl { P = p });
+                return p == null ? E_FAIL : S_OK;
+            }
+        }
+
+        /// <summary>A project's hierarchy: it only knows its project.</summary>
+        public class HierImpl : Obj { public ProjectImpl P; }
+
+        public class BuildMgrImpl : Obj
+        {
+            public int FindActiveProjectCfg(IntPtr r1, IntPtr r2, IVsHierarchy h, IVsProjectCfg[] cfg)
+            {
+                var p = (((object)h as Px)?.Target as HierImpl)?.P;
+                if (p == null || cfg == null || cfg.Length == 0) return E_FAIL;
+                cfg[0] = Px.Make<IVsProjectCfg>(new ProjectCfgImpl { P = p });
+                return S_OK;
+            }
+        }
+
+        /// <summary>A project's active configuration, as IVsProjectCfg and IVsBuildableProjectCfg.</summary>
+        public class ProjectCfgImpl : Obj
+        {
+            public ProjectImpl P;
+            public int get_BuildableProjectCfg(out IVsBuildableProjectCfg b) { b = Px.Make<IVsBuildableProjectCfg>(new ProjectCfgImpl { P = P }); return S_OK; }
+            public int StartUpToDateCheck(IVsOutputWindowPane pane, uint options) => UpToDate(P) ? S_OK : E_FAIL;
+        }
+
+        /// <summary>The project's newest output: its name with .exe, .dll or .lib, in a folder named after the
+        /// active configuration (not obj) under the project's or the solution's folder; null when never built.</summary>
+        public static string Output(ProjectImpl p)
+        {
+            char sep = Path.DirectorySeparatorChar;
+            string name = Path.GetFileNameWithoutExtension(Win.Local(p.FullPath)), cfg = sep + new ConfigImpl().Name + sep;
+            return new[] { Path.GetDirectoryName(Win.Local(p.FullPath)), Win.Local(Shell.Sln.M.Dir) }.Distinct()
+                .SelectMany(d => Directory.GetFiles(d, name + ".*", SearchOption.AllDirectories))
+                .Where(f => f.Contains(cfg) && !f.Contains(sep + "obj" + sep) && new[] { ".exe", ".dll", ".lib" }.Contains(Path.GetExtension(f).ToLowerInvariant()))
+                .OrderByDescending(File.GetLastWriteTimeUtc).FirstOrDefault();
+        }
+
+        /// <summary>Up to date: the project's output is newer than the project file and every item.</summary>
+        public static bool UpToDate(ProjectImpl p)
+        {
+            string o = Output(p);
+            if (o == null) return false;
+            var files = new List<string> { p.FullPath };
+            var todo = new Stack<ItemImpl>(p.Items);
+            while (todo.Count > 0) { var i = todo.Pop(); if (i.Kind == SolutionModel.FileKind) files.Add(i.Path); foreach (var c in i.Children) todo.Push(c); }
+            return files.Select(Win.Local).Where(File.Exists).All(f => File.GetLastWriteTimeUtc(f) <= File.GetLastWriteTimeUtc(o));
         }
     }
 }

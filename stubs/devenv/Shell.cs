@@ -94,6 +94,9 @@ namespace DevEnv
             var h = Form.Handle;
             Out.Pane("Build");
             Form.Shown += (s, e) => Form.BeginInvoke(new Action(() => Start(sln, command)));
+            var gone = new Timer { Interval = 1000 };
+            gone.Tick += (s, e) => WaitOnGoneChildren();
+            gone.Start();
             Form.FormClosing += (s, e) => { if (!e.Cancel) e.Cancel = !Stop(); };
             Application.Run(Form);
             return 0;
@@ -169,6 +172,24 @@ namespace DevEnv
             catch (Exception e) { Report(cls + ".OnStartupComplete", e); }
         }
 
+        static HashSet<int> children = new HashSet<int>();
+
+        /// <summary>Mono marks a child process exited only once something waits on it; till then
+        /// Process.GetProcessById still finds it, where Windows does not. Waits on each child that has gone.</summary>
+        static void WaitOnGoneChildren()
+        {
+            var now = new HashSet<int>();
+            try
+            {
+                foreach (var t in Directory.GetDirectories("/proc/self/task"))
+                    foreach (var pid in File.ReadAllText(t + "/children").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)) now.Add(int.Parse(pid));
+            }
+            catch (IOException) { return; }
+            foreach (int pid in children.Except(now))
+                try { using (var p = System.Diagnostics.Process.GetProcessById(pid)) p.WaitForExit(0); } catch (Exception) { }
+            children = now;
+        }
+
         static bool stopped;
 
         /// <summary>Closing: QueryCloseSolution (may cancel), AfterClosing, OnBeginShutdown, OnDisconnection.</summary>
@@ -195,19 +216,19 @@ namespace DevEnv
             const string std = "{5EFC7975-14BC-11CF-9B2B-00AA00573819}";
             Func<bool> open = () => Sln.IsOpen;
             Func<bool> idle = () => Sln.IsOpen && Build.BuildState != vsBuildState.vsBuildStateInProgress;
-            var openSln = Cmds.AddHost("File.OpenSolution", a => Form.OpenSolutionDialog(a), std, 888);
-            var close = Cmds.AddHost("File.CloseSolution", a => Sln.Close(false)); close.CanRun = open;
+            var openSln = Cmds.AddHost("File.OpenSolution", a => Form.OpenSolutionDialog(a), std, 218); // VSStd97 command IDs: the add-in tells build commands by them
+            var close = Cmds.AddHost("File.CloseSolution", a => Sln.Close(false), std, 219); close.CanRun = open;
             var saveAll = Cmds.AddHost("File.SaveAll", a => { Docs.SaveAll(); Sln.Saved = true; });
-            var exit = Cmds.AddHost("File.Exit", a => Form.Close());
-            var build = Cmds.AddHost("Build.BuildSolution", a => Build.Run(vsBuildScope.vsBuildScopeSolution, vsBuildAction.vsBuildActionBuild, null)); build.CanRun = idle;
-            var rebuild = Cmds.AddHost("Build.RebuildSolution", a => Build.Run(vsBuildScope.vsBuildScopeSolution, vsBuildAction.vsBuildActionRebuildAll, null)); rebuild.CanRun = idle;
-            var clean = Cmds.AddHost("Build.CleanSolution", a => Build.Run(vsBuildScope.vsBuildScopeSolution, vsBuildAction.vsBuildActionClean, null)); clean.CanRun = idle;
+            var exit = Cmds.AddHost("File.Exit", a => Form.BeginInvoke(new Action(Form.Close)));
+            var build = Cmds.AddHost("Build.BuildSolution", a => Build.Run(vsBuildScope.vsBuildScopeSolution, vsBuildAction.vsBuildActionBuild, null), std, 882); build.CanRun = idle;
+            var rebuild = Cmds.AddHost("Build.RebuildSolution", a => Build.Run(vsBuildScope.vsBuildScopeSolution, vsBuildAction.vsBuildActionRebuildAll, null), std, 883); rebuild.CanRun = idle;
+            var clean = Cmds.AddHost("Build.CleanSolution", a => Build.Run(vsBuildScope.vsBuildScopeSolution, vsBuildAction.vsBuildActionClean, null), std, 885); clean.CanRun = idle;
             Func<vsBuildAction, Action<string>> sel = act => a => Build.Run(vsBuildScope.vsBuildScopeProject, act, Form.SelectedProjects().Select(p => p.Unique).ToArray());
-            var buildSel = Cmds.AddHost("Build.BuildSelection", sel(vsBuildAction.vsBuildActionBuild)); buildSel.CanRun = idle;
-            var rebuildSel = Cmds.AddHost("Build.RebuildSelection", sel(vsBuildAction.vsBuildActionRebuildAll)); rebuildSel.CanRun = idle;
-            var cleanSel = Cmds.AddHost("Build.CleanSelection", sel(vsBuildAction.vsBuildActionClean)); cleanSel.CanRun = idle;
-            var cancel = Cmds.AddHost("Build.Cancel", a => Build.CancelRequested = true);
-            var start = Cmds.AddHost("Debug.Start", a => Dbg.Go(false)); start.CanRun = () => Sln.IsOpen && Dbg.CurrentMode != dbgDebugMode.dbgRunMode;
+            var buildSel = Cmds.AddHost("Build.BuildSelection", sel(vsBuildAction.vsBuildActionBuild), std, 886); buildSel.CanRun = idle;
+            var rebuildSel = Cmds.AddHost("Build.RebuildSelection", sel(vsBuildAction.vsBuildActionRebuildAll), std, 887); rebuildSel.CanRun = idle;
+            var cleanSel = Cmds.AddHost("Build.CleanSelection", sel(vsBuildAction.vsBuildActionClean), std, 889); cleanSel.CanRun = idle;
+            var cancel = Cmds.AddHost("Build.Cancel", a => Build.CancelRequested = true, std, 890);
+            var start = Cmds.AddHost("Debug.Start", a => Dbg.Start(), std, 295); start.Bindings = "Global::F5"; start.CanRun = () => Sln.IsOpen && Dbg.CurrentMode != dbgDebugMode.dbgRunMode;
             var brk = Cmds.AddHost("Debug.Break", a => Dbg.Break(false)); brk.CanRun = () => Dbg.CurrentMode == dbgDebugMode.dbgRunMode;
             var stop = Cmds.AddHost("Debug.StopDebugging", a => Dbg.Stop(false)); stop.CanRun = () => Dbg.CurrentMode != dbgDebugMode.dbgDesignMode;
             var output = Cmds.AddHost("View.Output", a => Form.ShowWindow(Form.OutputWindow));
@@ -226,7 +247,7 @@ namespace DevEnv
             b.Add("&Build Solution", build); b.Add("&Rebuild Solution", rebuild); b.Add("&Clean Solution", clean); b.Add("Cancel", cancel, true);
             var d = menu.Popup("&Debug").Sub;
             d.Add("&Start Debugging", start); d.Add("Break All", brk); d.Add("Stop D&ebugging", stop);
-            menu.Popup("&Tools");
+            menu.Popup("&Tools").Sub.Add("&Options...", Cmds.AddHost("Tools.Options", a => Props.Show()));
             menu.Popup("&Window");
             menu.Popup("&Help").Sub.Add("&About", about);
 

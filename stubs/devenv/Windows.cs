@@ -123,7 +123,7 @@ namespace DevEnv
         public string Guid => "{" + System.Guid.NewGuid().ToString().ToUpperInvariant() + "}";
         public DTE DTE => Shell.Dte;
         public bool SelectedAll;
-        public void OutputString(string s) { s = s ?? ""; Text.Append(s); Shell.Form.Appended(this, s); }
+        public void OutputString(string s) => Text.Append(s ?? "");
         public void Clear() { Text.Clear(); SelectedAll = false; Shell.Form.ShowPaneIfActive(this); }
         public void Activate() => Out.Show(this);
         public TextDocument TextDocument => Px.Make<TextDocument>(new TextDocImpl { Pane = this });

@@ -1,7 +1,8 @@
 // Stands in for the Insight viewer (einsight.exe): a plain window that shows the annotation file
 // given as argv[0] (root attributes, then each element with its attributes) and serves DDE service
 // "TclEval", topic "EvneFen<pid>", applying and listing each command the add-in sends. Unknown
-// commands are refused. EINSIGHT_LOG, when set, names a file that gets one line per applied command.
+// commands are refused. EINSIGHT_LOG, when set, names a file that gets "Start <file>" and then one
+// line per applied command.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -34,7 +35,11 @@ namespace EInsight
             server.Register("EvneFen" + Process.GetCurrentProcess().Id);
             try
             {
-                Instance = new Viewer(args.Length > 0 ? args[0].Trim().Trim('"') : null);
+                string path = args.Length > 0 ? args[0].Trim().Trim('"') : null;
+                if (path != null && !File.Exists(path.Replace('\\', '/')))
+                    path = Rejoin("/", path)?.Replace('/', '\\') ?? path;
+                Log(("Start " + path).Trim());
+                Instance = new Viewer(path);
                 Application.Run(Instance);
             }
             finally
@@ -139,9 +144,38 @@ namespace EInsight
             UpdateSummary();
             commands.Items.Add(command);
             commands.TopIndex = commands.Items.Count - 1;
+            Log(command);
+        }
+
+        static void Log(string line)
+        {
             string log = Environment.GetEnvironmentVariable("EINSIGHT_LOG");
             if (!string.IsNullOrEmpty(log))
-                File.AppendAllText(log, command + Environment.NewLine);
+                File.AppendAllText(log, line + Environment.NewLine);
+        }
+
+        // Mono splits a started program's arguments as a POSIX shell does, so an unquoted Windows
+        // path loses its backslashes (\tmp\x\emake.xml comes as tmpxemake.xml): a file that is not
+        // there is looked for as names run together from the root.
+        static string Rejoin(string dir, string rest)
+        {
+            if (rest.Length == 0)
+                return File.Exists(dir) ? dir : null;
+            try
+            {
+                foreach (string entry in Directory.GetFileSystemEntries(dir))
+                {
+                    string name = Path.GetFileName(entry);
+                    string hit = rest.StartsWith(name, StringComparison.Ordinal) ? Rejoin(entry, rest.Substring(name.Length)) : null;
+                    if (hit != null)
+                        return hit;
+                }
+            }
+            catch (Exception)
+            {
+                // Not a folder, or not readable.
+            }
+            return null;
         }
 
         // Shows the file's elements; a missing or unreadable file is said so in the summary.

@@ -1,0 +1,41 @@
+using System.IO;
+using Xunit;
+
+namespace GalneNia.Tests
+{
+    /// <summary>Build roots gathered from a C++ project through the helper library VSApi12.dll.</summary>
+    [Collection("IDE")]
+    public class RootsTests
+    {
+        [Fact]
+        public void AcceleratedBuildGathersTheCppProjectsRootsAndTheToolchain()
+        {
+            IdeRun ide = new IdeRun();
+            Directory.CreateDirectory(ide.In("C:/Inc"));
+            Directory.CreateDirectory(ide.In("C:/Sol/App/src"));
+            File.WriteAllText(ide.In("C:/Sol/App/src/main.cpp"), "int main() { return 0; }\n");
+            File.WriteAllText(ide.In("C:/Sol/App/App.vcxproj"), "<Project xmlns=\"http://schemas.microsoft.com/developer/msbuild/2003\">" +
+                "<ItemGroup><ProjectConfiguration Include=\"Debug|Win32\"><Configuration>Debug</Configuration><Platform>Win32</Platform></ProjectConfiguration></ItemGroup>" +
+                "<PropertyGroup><IntDir>obj\\$(Configuration)\\</IntDir></PropertyGroup>" +
+                "<ItemDefinitionGroup><ClCompile><AdditionalIncludeDirectories>..\\..\\Inc</AdditionalIncludeDirectories></ClCompile></ItemDefinitionGroup>" +
+                "<ItemGroup><ClCompile Include=\"src\\main.cpp\" /></ItemGroup></Project>");
+            string guid = "{AAAAAAAA-0000-0000-0000-000000000001}";
+            File.WriteAllText(ide.In("C:/Sol/App.sln"), "Microsoft Visual Studio Solution File, Format Version 12.00\n" +
+                "Project(\"{8BC9CEB8-8B4A-11D0-8D11-00A0C91BC942}\") = \"App\", \"App\\App.vcxproj\", \"" + guid + "\"\nEndProject\n" +
+                "Global\n\tGlobalSection(SolutionConfigurationPlatforms) = preSolution\n\t\tDebug|Win32 = Debug|Win32\n\tEndGlobalSection\n" +
+                "\tGlobalSection(ProjectConfigurationPlatforms) = postSolution\n\t\t" + guid + ".Debug|Win32.ActiveCfg = Debug|Win32\n\tEndGlobalSection\nEndGlobal\n");
+            ide.Environment["GALNENIA_VSAPI_DEBUG_LOG"] = ide.In("vsapi.log");
+            ide.Run("OpenSolution " + IdeRun.Win(ide.In("C:/Sol/App.sln")), "Set ClusterManager = localhost:8030", "Set MonitorBuild = false",
+                "Set AddEmakeRootsAutomatically = true", "Set PromptToAddEmakeRoots = false", "Set VirtualizeToolchain = true",
+                "BuildSolutionEA", "Sleep 15000");
+
+            Assert.Contains("Tick progress", ide.Log);
+            Assert.Contains("DIRECTORY|C/C++.AdditionalIncludeDirectories|..\\..\\Inc", File.ReadAllText(ide.In("vsapi.log")));
+            string batch = File.ReadAllText(ide.In("C:/Sol/App_ec.bat"));
+            Assert.Contains(ide.In("C:/Sol/") + "\\;", batch);
+            Assert.Contains(ide.In("C:/Inc/") + "\\;", batch);
+            Assert.Contains("Microsoft Visual Studio 12.0", batch);
+            Assert.Contains("--emake-reg-roots=\"HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Microsoft SDKs\\Windows\"", batch);
+        }
+    }
+}
