@@ -37,5 +37,28 @@ namespace GalneNia.Tests
             Assert.Contains("Error List|Error|error CS0029: Cannot implicitly convert type 'int' to 'string' |" + IdeRun.Win(ide.In("App/Program.cs")) + "|6|20", ide.Dump);
             Assert.Contains("Error List|Warning|warning CS0219: The variable 'unused' is assigned but its value is never used |" + IdeRun.Win(ide.In("App/Program.cs")) + "|5|13", ide.Dump);
         }
+
+        [Fact]
+        public void RebuildProjectTargetsTheSelectedProject()
+        {
+            IdeRun ide = new IdeRun();
+            ide.Arguments = "\"" + ide.MakeSolution() + "\" /Command GalneNia.Connect.ECRebuildProject";
+            ide.Environment["DEVENV_SELECT"] = "App";
+            ide.Run("Sleep 20000");
+
+            Assert.Contains(" /t:App:rebuild ", File.ReadAllText(ide.In("App_ec.bat")));
+        }
+
+        [Fact]
+        public void CleanSolutionFromTheScriptWaitsForTheCleanToEnd()
+        {
+            IdeRun ide = new IdeRun();
+            ide.Run("OpenSolution " + ide.MakeSolution(), "CleanSolutionEA", "SaveOutputPane " + IdeRun.Win(ide.In("out.txt")));
+
+            Assert.Contains(" /t:clean ", File.ReadAllText(ide.In("App_ec.bat")));
+            string output = File.ReadAllText(ide.In("out.txt"));
+            Assert.StartsWith("Warning: Build is running without acceleration", output);
+            Assert.Contains("0 error(s), 0 warning(s)", output);
+        }
     }
 }
