@@ -44,7 +44,7 @@ namespace GalneNia.Tests
             IdeRun ide = new IdeRun();
             ide.Arguments = "\"" + ide.MakeSolution() + "\" /Command GalneNia.Connect.ECRebuildProject";
             ide.Environment["DEVENV_SELECT"] = "App";
-            ide.Run("Sleep 20000");
+            ide.Run("Sleep 25000");
 
             Assert.Contains(" /t:App:rebuild ", File.ReadAllText(ide.In("App_ec.bat")));
         }

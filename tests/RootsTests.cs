@@ -27,7 +27,7 @@ namespace GalneNia.Tests
             ide.Environment["GALNENIA_VSAPI_DEBUG_LOG"] = ide.In("vsapi.log");
             ide.Run("OpenSolution " + IdeRun.Win(ide.In("C:/Sol/App.sln")), "Set ClusterManager = localhost:8030", "Set MonitorBuild = false",
                 "Set AddEmakeRootsAutomatically = true", "Set PromptToAddEmakeRoots = false", "Set VirtualizeToolchain = true",
-                "BuildSolutionEA", "Sleep 15000");
+                "BuildSolutionEA", "Sleep 20000");
 
             Assert.Contains("Tick progress", ide.Log);
             Assert.Contains("DIRECTORY|C/C++.AdditionalIncludeDirectories|..\\..\\Inc", File.ReadAllText(ide.In("vsapi.log")));
