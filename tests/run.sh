@@ -3,8 +3,5 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 dotnet build GalneNia.sln -nologo -v q
-if [ -f stubs/install.sh ]
-then
-    bash stubs/install.sh
-fi
+bash stubs/install.sh
 dotnet test tests/GalneNia.Tests.csproj --no-build -nologo
