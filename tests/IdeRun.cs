@@ -18,6 +18,7 @@ namespace GalneNia.Tests
         public string Arguments = "";
         public string Dump = "";
         public string Log = "";
+        public int ExitCode = -1;
 
         /// <summary>A path in the Windows form Visual Studio hands the add-in.</summary>
         public static string Win(string path)
@@ -68,6 +69,8 @@ namespace GalneNia.Tests
                 {
                     process.Kill();
                 }
+                process.WaitForExit();
+                ExitCode = process.ExitCode;
             }
             Dump = File.Exists(In("dump.txt")) ? File.ReadAllText(In("dump.txt")) : "";
             Log = File.Exists(In("log.txt")) ? File.ReadAllText(In("log.txt")) : "";

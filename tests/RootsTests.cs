@@ -1,4 +1,5 @@
 using System.IO;
+using Microsoft.Win32;
 using Xunit;
 
 namespace GalneNia.Tests
@@ -25,12 +26,20 @@ namespace GalneNia.Tests
                 "Global\n\tGlobalSection(SolutionConfigurationPlatforms) = preSolution\n\t\tDebug|Win32 = Debug|Win32\n\tEndGlobalSection\n" +
                 "\tGlobalSection(ProjectConfigurationPlatforms) = postSolution\n\t\t" + guid + ".Debug|Win32.ActiveCfg = Debug|Win32\n\tEndGlobalSection\nEndGlobal\n");
             ide.Environment["GALNENIA_VSAPI_DEBUG_LOG"] = ide.In("vsapi.log");
+            // A first start: the add-in is set up (ext_cm_UISetup) before it is connected for the session.
+            using (RegistryKey preload = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\VisualStudio\12.0\PreloadAddinState"))
+            {
+                preload.DeleteValue("GalneNia.Connect", false);
+            }
             ide.Run("OpenSolution " + IdeRun.Win(ide.In("C:/Sol/App.sln")), "Set ClusterManager = localhost:8030", "Set MonitorBuild = false",
                 "Set AddEmakeRootsAutomatically = true", "Set PromptToAddEmakeRoots = false", "Set VirtualizeToolchain = true",
                 "BuildSolutionEA", "Sleep 20000");
 
+            Assert.Equal(0, ide.ExitCode);
             Assert.Contains("Tick progress", ide.Log);
-            Assert.Contains("DIRECTORY|C/C++.AdditionalIncludeDirectories|..\\..\\Inc", File.ReadAllText(ide.In("vsapi.log")));
+            string vsapiLog = File.ReadAllText(ide.In("vsapi.log"));
+            Assert.Contains("DIRECTORY|C/C++.AdditionalIncludeDirectories|..\\..\\Inc", vsapiLog);
+            Assert.EndsWith("VSApi LOG END" + System.Environment.NewLine, vsapiLog);
             string batch = File.ReadAllText(ide.In("C:/Sol/App_ec.bat"));
             Assert.Contains(ide.In("C:/Sol/") + "\\;", batch);
             Assert.Contains(ide.In("C:/Inc/") + "\\;", batch);

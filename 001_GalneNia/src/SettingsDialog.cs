@@ -59,6 +59,7 @@ namespace GalneNia
             NumericSpin maxAgents = new NumericSpin();
             maxAgents.Minimum = 0;
             maxAgents.Maximum = 1024;
+            maxAgents.MinimumSize = maxAgents.Size;
             AddSetting("MaxAgents", maxAgents, null);
 
             AddHeading("MessageBasic", "Basic");

@@ -154,7 +154,8 @@ namespace DevEnv
             var addInObj = Px.Make<AddIn>(info);
             addins.Add((obj, info));
             Array custom = new object[0];
-            // UISetup once, the first time this add-in is seen, when its CommandPreload asks for it.
+            // UISetup once, the first time this add-in is seen, when its CommandPreload asks for it; it ends with
+            // OnDisconnection(ext_dm_UISetupComplete) before the add-in is connected for the session.
             if (Field(addin, "CommandPreload") == "1")
             {
                 using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\VisualStudio\12.0\PreloadAddinState"))
@@ -163,6 +164,8 @@ namespace DevEnv
                     {
                         try { obj.OnConnection(Dte, ext_ConnectMode.ext_cm_UISetup, addInObj, ref custom); }
                         catch (Exception e) { Report(cls + ".OnConnection(ext_cm_UISetup)", e); }
+                        try { obj.OnDisconnection(ext_DisconnectMode.ext_dm_UISetupComplete, ref custom); }
+                        catch (Exception e) { Report(cls + ".OnDisconnection(ext_dm_UISetupComplete)", e); }
                         key.SetValue(cls, 1, RegistryValueKind.DWord);
                     }
                 }

@@ -1,0 +1,46 @@
+using System.Drawing;
+using System.Reflection;
+using System.Windows.Forms;
+using Xunit;
+
+namespace GalneNia.Tests
+{
+    /// <summary>The add-in's dialogs laid out with its own captions and font (WinForms: run under xvfb-run -a).</summary>
+    public class DialogTests
+    {
+        public DialogTests()
+        {
+            TestSupport.EnsureLogger();
+            Main main = new Main();
+            main.SetupTranslation();
+            // The dialog font Main.OnConnection gives the dialogs.
+            typeof(Main).GetField("m_Font", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(main, SystemFonts.DialogFont);
+        }
+
+        static Control Find(Control parent, string name)
+        {
+            return parent.Controls.Find(name, true)[0];
+        }
+
+        [Fact]
+        public void SettingsShowMaximumAgentsAtItsDesignedWidth()
+        {
+            using (SettingsDialog dialog = new SettingsDialog())
+            {
+                dialog.Show();
+                Assert.True(Find(dialog, "NumericSpin").Width >= 131);
+            }
+        }
+
+        [Fact]
+        public void HelpCaptionsEndBeforeTheirLinks()
+        {
+            using (HelpDialog dialog = new HelpDialog())
+            {
+                dialog.Show();
+                Assert.True(Find(dialog, "lblAsk").Right <= Find(dialog, "lblAskOnline").Left);
+                Assert.True(Find(dialog, "lblDocs").Right <= Find(dialog, "linkLabel1").Left);
+            }
+        }
+    }
+}
