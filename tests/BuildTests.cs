@@ -39,6 +39,34 @@ namespace GalneNia.Tests
         }
 
         [Fact]
+        public void ABuildWithoutAccelerationAfterOneThatGatheredRootsStillRuns()
+        {
+            IdeRun ide = new IdeRun();
+            string solution = ide.MakeSolution();
+            // A profile folder with a drive gives the first build a root to gather.
+            ide.Environment["USERPROFILE"] = IdeRun.Win(ide.In("C:/Users/me"));
+            Directory.CreateDirectory(ide.In("C:/Users/me"));
+            ide.Run("OpenSolution " + solution, "Set ClusterManager = localhost:8030", "Set MonitorBuild = false",
+                "Set VirtualizeToolchain = false", "Set AddEmakeRootsAutomatically = true", "Set PromptToAddEmakeRoots = false",
+                "BuildSolutionEA", "Sleep 20000", "Set ClusterManager =", "BuildSolutionEA");
+
+            Assert.Contains("AddSolutionRoots mAddedRoots = True", ide.Log);
+            Assert.DoesNotContain("--emake-cm=", File.ReadAllText(ide.In("App_ec.bat")));
+        }
+
+        [Fact]
+        public void ABuildWhoseBatchFileCannotBeWrittenDoesNotBlockTheNextOne()
+        {
+            IdeRun ide = new IdeRun();
+            string solution = ide.MakeSolution();
+            Directory.CreateDirectory(ide.In("App_ec.bat"));
+            ide.Run("OpenSolution " + solution, "BuildSolutionEA", "BuildSolutionEA", "SaveOutputPane " + IdeRun.Win(ide.In("out.txt")));
+
+            // Each build clears the pane: it shows the second build's own failure, not a refusal as already running.
+            Assert.Contains("Error [LaunchProcess]", File.ReadAllText(ide.In("out.txt")));
+        }
+
+        [Fact]
         public void RebuildProjectTargetsTheSelectedProject()
         {
             IdeRun ide = new IdeRun();

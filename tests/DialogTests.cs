@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Drawing;
 using System.Reflection;
 using System.Windows.Forms;
@@ -41,6 +42,28 @@ namespace GalneNia.Tests
                 Assert.True(Find(dialog, "lblAsk").Right <= Find(dialog, "lblAskOnline").Left);
                 Assert.True(Find(dialog, "lblDocs").Right <= Find(dialog, "linkLabel1").Left);
             }
+        }
+
+        [Fact]
+        public void ClosingTheProgressWindowCancelsTheRootScan()
+        {
+            BackgroundWorker worker = new BackgroundWorker();
+            worker.WorkerSupportsCancellation = true;
+            worker.DoWork += (sender, e) =>
+            {
+                while (!worker.CancellationPending)
+                {
+                    System.Threading.Thread.Sleep(10);
+                }
+            };
+            Progress progress = new Progress("Roots", "", "", worker, 10);
+            progress.Show();
+            worker.RunWorkerAsync();
+            // The title-bar close box closes the form with no button pressed.
+            progress.Close();
+
+            Assert.True(progress.mCancelled);
+            Assert.True(worker.CancellationPending);
         }
     }
 }

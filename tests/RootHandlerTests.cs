@@ -52,6 +52,12 @@ namespace GalneNia.Tests
             allowing.AddRootDir("Windows", s_Scratch, @"C:\Windows\System32");
             allowing.AddRootDir("Tool", s_Scratch, @"C:\Program Files\Tool");
             Assert.Equal(In(@"C:\Program Files\Tool\") + ";", allowing.ExpandRoots());
+
+            // A folder variable this machine does not set excludes nothing; the others still apply.
+            Environment.SetEnvironmentVariable("PROGRAMW6432", null);
+            RootHandler unset = new RootHandler(false, "");
+            unset.AddRootDir("Tool", s_Scratch, @"C:\Program Files\Tool");
+            Assert.Equal("", unset.ExpandRoots());
         }
 
         [Fact]

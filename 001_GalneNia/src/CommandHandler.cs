@@ -444,8 +444,8 @@ namespace GalneNia
 
         /// <summary>
         /// Returns true when StartUpToDateCheck returns 0. Any failure shows a message box; if no
-        /// config was obtained the second call throws, is caught, and status 0 still reports up to
-        /// date.
+        /// config was obtained the second call throws, is caught, and the project is reported out
+        /// of date.
         /// </summary>
         public bool IsBuildUpToDate(Project project)
         {
@@ -475,7 +475,7 @@ namespace GalneNia
             // object, but, since we don't have one of these, just pass null.  We want
             // an up-to-date, build from the command line
             // and we don't want to buffer the build windows messages, so pass, 0.
-            int status = 0;
+            int status = 1;
             try
             {
                 status = projectConfig.StartUpToDateCheck((IVsOutputWindowPane)null, (uint)0);
@@ -677,9 +677,10 @@ namespace GalneNia
 
             // Add Emake Roots if needed
             isAccelerated = BuildIsAccelerated();
-            // Reset so RunElectrify never sees a root handler from a previous build when
-            // acceleration is off or roots are not added automatically.
+            // Reset so RunElectrify never sees a root handler or success from a previous build
+            // when acceleration is off or roots are not added automatically.
             mRootHandler = null;
+            mSuccess = false;
             if (isAccelerated)
             {
                 if (Main.m_MainInstance.GetSolutionSettings().AddEmakeRootsAutomatically)

@@ -789,6 +789,7 @@ namespace GalneNia
                     m_Toolbar.Left = (int)subKey.GetValue("Left", 0);
                     m_Toolbar.Top = (int)subKey.GetValue("Top", 0);
                 }
+                subKey.Close();
             }
             catch (Exception e)
             {
@@ -823,6 +824,7 @@ namespace GalneNia
                 subKey.SetValue("Left", m_Toolbar.Left, RegistryValueKind.DWord);
                 subKey.SetValue("Top", m_Toolbar.Top, RegistryValueKind.DWord);
             }
+            subKey.Close();
 
             Logger.GetInstance().LogInfo1("Commands.SaveToolbarPosition - EXIT");
         }
@@ -850,7 +852,8 @@ namespace GalneNia
                _control.Enabled = !inProgress;
             }
 
-            // Solution menu:            
+            // Solution menu: m_Toolbar stays null when Startup failed to create it.
+            if (m_Toolbar != null)
             foreach (CommandBarControl _control in m_Toolbar.Controls)
             {
                 string caption = _control.Caption;

@@ -120,6 +120,7 @@ namespace GalneNia
                 IntPtr unknownPtr;
                 int HR = serviceProvider.QueryService(ref UIShellGuid, ref UIShellInterface, out unknownPtr);
                 uiShell = (IVsUIShell)Marshal.GetObjectForIUnknown(unknownPtr);
+                Marshal.Release(unknownPtr);
 
                 Microsoft.VisualStudio.Shell.Interop.IVsWindowFrame windowFrame;
                 Guid guid = new Guid(guidString);

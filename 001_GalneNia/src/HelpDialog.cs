@@ -75,11 +75,11 @@ namespace GalneNia
             Process p = new Process();
             p.StartInfo.RedirectStandardOutput = true;
             p.StartInfo.UseShellExecute = false;
-            p.StartInfo.FileName = "clusterexecstr";
+            p.StartInfo.FileName = cePath;
             p.StartInfo.Arguments = m_VSPCheckPath;
 
-            StreamWriter sw = new StreamWriter(System.Environment.GetEnvironmentVariable("TMP") + "\\output.log");
             p.Start();
+            StreamWriter sw = new StreamWriter(System.Environment.GetEnvironmentVariable("TMP") + "\\output.log");
             // All output is read before WaitForExit, so a full pipe cannot stall the child
             // process.
             string text = p.StandardOutput.ReadToEnd();
@@ -122,6 +122,7 @@ namespace GalneNia
                 {
                     m_VSPCheckPath += "\\i686_win32\\unsupported\\vspcheck.exe";
                 }
+                reg.Close();
             }
         }
 

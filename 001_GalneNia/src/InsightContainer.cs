@@ -58,7 +58,7 @@ namespace GalneNia
                 NativeMethods.SetParent(m_AppWin, IntPtr.Zero);
                 NativeMethods.SetWindowLong(m_AppWin, GWL_STYLE, m_PreviousWindowStyle);
                 NativeMethods.MoveWindow(m_AppWin, m_PreviousRect.Left,
-                    m_PreviousRect.Top, m_PreviousRect.Right - m_PreviousRect.Left + 1,
+                    m_PreviousRect.Top, m_PreviousRect.Right - m_PreviousRect.Left,
                     m_PreviousRect.Bottom - m_PreviousRect.Top, true);
                 m_AppWin = IntPtr.Zero;
             }

@@ -171,7 +171,7 @@ namespace GalneNia
                     m_LoggerMutex.WaitOne();
                     try
                     {
-                        StreamWriter sw = new StreamWriter(m_DebugLog, true);
+                        using (StreamWriter sw = new StreamWriter(m_DebugLog, true))
                         if (sw != null)
                         {
                             message = elapsedTime() + ": " + message;

@@ -320,8 +320,9 @@ namespace GalneNia
             Logger.GetInstance().LogInfo1("Main.OnDisconnection - ENTER");
             if (m_Events != null) m_Events.CleanUp();
             if (m_Commands != null) m_Commands.CleanUp();
-            // Events and commands are cleaned up before the VS API is closed.
-            mVSApi.Close();
+            // Events and commands are cleaned up before the VS API is closed. Only a startup
+            // connection that got that far has one.
+            if (mVSApi != null) mVSApi.Close();
         }
 
         // After this event "OnStartupComplete" has fired we can
@@ -817,12 +818,13 @@ namespace GalneNia
                 if (File.Exists(m_SettingsFileName))
                 {
                     XmlSerializer serializer = new XmlSerializer(typeof(SolutionSettings));
-                    TextReader r = new StreamReader(m_SettingsFileName);
                     // If reading or deserialising throws, SetSolutionSettings is never called and
                     // the previous solution's settings stay in place.
-                    SolutionSettings settings = (SolutionSettings)serializer.Deserialize(r);
-                    SetSolutionSettings(settings);
-                    r.Close();
+                    using (TextReader r = new StreamReader(m_SettingsFileName))
+                    {
+                        SolutionSettings settings = (SolutionSettings)serializer.Deserialize(r);
+                        SetSolutionSettings(settings);
+                    }
                 }
                 else
                 {
@@ -870,8 +872,14 @@ namespace GalneNia
             // The IDE's own setting is saved, switched to never-build only for the start command,
             // and then put back.
             onRun.Value = CommandHandler.on_run_actions.ON_RUN_NEVER_BUILD;
-            m_DTE.ExecuteCommand(m_MainInstance.mStartDebugCommand, "");
-            onRun.Value = previous;
+            try
+            {
+                m_DTE.ExecuteCommand(m_MainInstance.mStartDebugCommand, "");
+            }
+            finally
+            {
+                onRun.Value = previous;
+            }
             Logger.GetInstance().LogInfo1("RunDebugger - END");
         }
     }

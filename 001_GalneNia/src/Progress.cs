@@ -27,7 +27,8 @@ namespace GalneNia
             progressBar1.Value = 0;
             progressBar1.Step = 1;
             chkDontShowAgain.Text = dont_show_message;
-            ToolTip tip = new ToolTip();
+            components = new Container();
+            ToolTip tip = new ToolTip(components);
             tip.SetToolTip(chkDontShowAgain, dont_show_desc);
         }
 
@@ -69,6 +70,12 @@ namespace GalneNia
             if (e.CloseReason == CloseReason.UserClosing)
             {
                 Logger.GetInstance().LogError("Progress_FormClosed - Closed");
+                // The title-bar close box cancels a running worker as the Cancel button does.
+                if (!mSkipped && !mCancelled && mWorker.IsBusy)
+                {
+                    mCancelled = true;
+                    mWorker.CancelAsync();
+                }
                 return;
             }
             Logger.GetInstance().LogError("Progress_FormClosed - OTHER");

@@ -39,7 +39,8 @@ namespace GalneNia
             {
                 lstRoots.Visible = false;
             }
-            ToolTip tt = new ToolTip();
+            components = new Container();
+            ToolTip tt = new ToolTip(components);
             tt.SetToolTip(chkDontShowAgain, tooltip);
         }
 

@@ -346,6 +346,7 @@ namespace GalneNia
         /// BUFFER_SIZE characters. mOutputTimer must have been created by LaunchProcess before the
         /// first call.
         /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         private static void OutputString(string line, bool flush = false)
         {
             EnvDTE.OutputWindowPane owp = Main.m_MainInstance.GetOutputWindowPane();
@@ -513,6 +514,8 @@ namespace GalneNia
             catch (Exception e)
             {
                 Main.m_MainInstance.Output("Error [LaunchProcess]: " + e.Message);
+                // Nothing runs, so later builds must not be refused as already running.
+                m_Process = null;
                 return;
             }
             Logger.GetInstance().LogInfo1("Redirector.LaunchProcess - EXIT");

@@ -358,6 +358,10 @@ namespace GalneNia
                 if (p.SubProject != null)
                 {
                     AddRootsFromProject(p.SubProject);
+                    // The nested call clears mCurrentProject and leaves mProjectDir at the
+                    // subproject, so both are set back for this project's remaining items.
+                    mCurrentProject = project;
+                    mProjectDir = projectDir;
                 }
                 else
                 {
@@ -448,12 +452,12 @@ namespace GalneNia
         /// <summary>
         /// Lower-cases the path and ensures one trailing backslash, so "C:\Windows" becomes
         /// "c:\windows\". The backslash makes prefix tests match whole components: "c:\prog\" does
-        /// not prefix "c:\programs\". Empty input stays empty, so the Length &gt; 0 checks in
+        /// not prefix "c:\programs\". Empty or null input gives "", so the Length &gt; 0 checks in
         /// AddRootDir skip unset variables.
         /// </summary>
         private string normalize(string path)
         {
-            if (path.Length == 0)
+            if (path == null || path.Length == 0)
             {
                 return "";
             }
@@ -540,7 +544,16 @@ namespace GalneNia
             foreach (string s in dir.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 Logger.GetInstance().LogWarning("RootHandler::AddRootDirFromList " + s.Trim());
-                AddRootDirOrFile(from, cwd, s.Trim());
+                try
+                {
+                    AddRootDirOrFile(from, cwd, s.Trim());
+                }
+                catch (System.Exception e)
+                {
+                    // As in AddRootDir, a path that cannot be resolved, such as one with a
+                    // wildcard, is logged and skipped; the scan goes on.
+                    Logger.GetInstance().LogError("Warning: Unable to add emake root " + cwd + "\\" + s.Trim() + " (" + e.Message + ")");
+                }
             }
         }
 

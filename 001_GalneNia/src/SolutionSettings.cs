@@ -565,6 +565,7 @@ namespace GalneNia
             }
 
             process.WaitForExit();
+            process.Close();
             return mVisualStudioLocation;
         }
 
@@ -681,6 +682,11 @@ namespace GalneNia
                     default:
                         Logger.GetInstance().LogError("Unrecognized Visual Studio version.");
                         return null;
+                }
+                // No install directory found: leave the path empty for the error below.
+                if (installDir.Length == 0)
+                {
+                    msBuildDir = null;
                 }
             }
 
@@ -1062,7 +1068,8 @@ namespace GalneNia
         /// <summary>
         /// Fills in the monitor host and port, using localhost when no host is set. With no port
         /// set, the port is 2710 plus the current process id, so process 1234 gives 3944; separate
-        /// Visual Studio instances therefore get distinct ports. Always returns true.
+        /// Visual Studio instances therefore get distinct ports. Ids past the last port wrap
+        /// around. Always returns true.
         /// </summary>
         public bool GetMonitorAndPort(ref string monitor, ref string port)
         {
@@ -1076,7 +1083,7 @@ namespace GalneNia
             if (port.Length == 0)
             {
                 System.Diagnostics.Process current = System.Diagnostics.Process.GetCurrentProcess();
-                int portNum = 2710 + current.Id;
+                int portNum = 2710 + current.Id % (65536 - 2710);
                 port = portNum.ToString();
             }
 

@@ -31,12 +31,13 @@ namespace GalneNia
         public bool Init(string command_file)
         {
             Logger.GetInstance().LogInfo1("TestApi::INIT");
+            System.IO.StreamReader r = null;
             try
             {
                 mCommandFile = command_file;
                 Logger.GetInstance().LogInfo1("IDE Add-in test debug log. command file=" + mCommandFile);
 
-                System.IO.StreamReader r = new System.IO.StreamReader(mCommandFile);
+                r = new System.IO.StreamReader(mCommandFile);
                 if (r == null)
                 {
                     Logger.GetInstance().LogInfo1("Failed to opened command file " + mCommandFile);
@@ -83,6 +84,7 @@ namespace GalneNia
             catch (System.Exception ex)
             {
                 Logger.GetInstance().LogInfo1("Error: [TestApi]" + ex.Message);
+                if (r != null) r.Close();
             }
             // if Quit wasn't passed to the last command try and close the IDE
             if (m_Quit)
@@ -172,9 +174,10 @@ namespace GalneNia
         public bool BuildSolution()
         {
             Logger.GetInstance().LogInfo1("TestApi::BuildSolution");
-            if (!WaitForOpen()) 
+            if (!WaitForOpen() || mSolution == null) 
                 {
                     Logger.GetInstance().LogInfo1("Error: BuildSolution: Solution not open");
+                    return false;
                 }
             ((_Solution)mSolution).SolutionBuild.Build(true);
             Logger.GetInstance().LogInfo1("TestApi::BuildSolution DONE");
@@ -207,9 +210,10 @@ namespace GalneNia
         public bool CleanSolution()
         {
             Logger.GetInstance().LogInfo1("TestApi::CleanSolution");
-            if (!WaitForOpen()) 
+            if (!WaitForOpen() || mSolution == null) 
                 {
                     Logger.GetInstance().LogInfo1("Error: CleanSolution: Solution not open");
+                    return false;
                 }
             ((_Solution)mSolution).SolutionBuild.Clean(true);
             Logger.GetInstance().LogInfo1("TestApi::CleanSolution DONE");

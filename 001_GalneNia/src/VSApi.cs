@@ -34,6 +34,7 @@ namespace GalneNia
                 {
                     velnevia_root = install_path;
                 }
+                rk.Close();
             }
 
             // Helper libraries sit in this subdirectory under the install root, for example

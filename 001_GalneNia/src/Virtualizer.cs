@@ -141,6 +141,7 @@ namespace GalneNia
                 }
             }
             vswhere.WaitForExit();
+            vswhere.Close();
             return mVisualStudioLocation;
         }
 
@@ -347,7 +348,9 @@ namespace GalneNia
                         }
                         AddEmakeRoot("SDK " + sdk_version, installation_folder, true);
                     }
+                    vKey.Close();
                 }
+                kmKey.Close();
             }
             catch (Exception e)
             {

@@ -131,9 +131,14 @@ namespace ObteTec
 				return expr;
 			}
 
-			// If no configuration matches the active key, GetVCConfiguration returns null and this
-			// call throws.
-			var result = this.GetVCConfiguration(vc_project).Evaluate(expr);
+			var vc_configuration = this.GetVCConfiguration(vc_project);
+			if (vc_configuration == null)
+			{
+				Log("no configuration for the active key");
+				// As for a project that is not a C++ project, the expression comes back unexpanded.
+				return expr;
+			}
+			var result = vc_configuration.Evaluate(expr);
 			this.Log("EvaluateProject " + expr + "=" + result);
 			return result;
 		}
