@@ -868,9 +868,9 @@ namespace GalneNia
             if (idxFlag >= 0)
             {
                 int end = idxFlag + flag.Length + 1;
-                // Indexes one past "flag=", so a command line that ends right at "=" throws
-                // IndexOutOfRangeException here rather than returning -1.
-                if (command_line[end] == '"')
+                // end is one past "flag="; a command line that ends right at "=" gives an empty
+                // root.
+                if (end < command_line.Length && command_line[end] == '"')
                 {
                     int closequotepos = command_line.IndexOf('"', end + 1);
                     if (closequotepos >= 0)
@@ -1005,8 +1005,7 @@ namespace GalneNia
                     if (ExtractRoot(ref line_lc, variable, ref root, false /* don't remove */) >= 0)
                     {
                         Logger.GetInstance().LogInfo1("ProcessEMakeConf - found. Returning " + root);
-                        // Returning here leaves the reader open; only the not-found path reaches
-                        // Close.
+                        reader.Close();
                         return true;
                     }
                 }
@@ -1199,6 +1198,8 @@ namespace GalneNia
                 Main.m_MainInstance.m_DDClient = null;
             }
 
+            if (m_InsightProcess != null)
+                m_InsightProcess.Dispose();
             m_InsightProcess = new System.Diagnostics.Process();
             m_Docked = Main.m_MainInstance.GetSolutionSettings().IntegrateIDE;
 

@@ -962,8 +962,15 @@ namespace GalneNia
         {
             Logger.GetInstance().LogInfo1("Commands.CleanUp - ENTER");
                    
-            // Save toolbar position
-            SaveToolbarPosition();
+            // Save toolbar position. A registry error is logged and the clean-up goes on.
+            try
+            {
+                SaveToolbarPosition();
+            }
+            catch (Exception e)
+            {
+                Logger.GetInstance().LogError("Error in SaveToolbarPosition:" + e.Message);
+            }
        
             // Controls are deleted before the bars that contain them.
             foreach (CommandBarControl _control in m_CommandBarControls)

@@ -344,7 +344,7 @@ namespace GalneNia
             }
 
             // Warns, naming the IDE version, when no emake path is configured.
-            if (m_Commands.m_CommandHandler != null && m_Commands.m_CommandHandler.GetEmakePath().Length == 0)
+            if (m_Commands != null && m_Commands.m_CommandHandler != null && m_Commands.m_CommandHandler.GetEmakePath().Length == 0)
             {
                 Logger.GetInstance().LogError(String.Format(GetString("Warning009"), GetVSVersionString()));
             }

@@ -135,6 +135,7 @@ namespace GalneNia
             Main.m_MainInstance.UpdateMenuItems();
 
             State = process_state.idle;
+            m_Process.Close();
             m_Process = null;
             Logger.GetInstance().LogInfo1("Redirector.ProcessCleanup - EXIT");
         }
@@ -392,18 +393,18 @@ namespace GalneNia
 
         /// <summary>
         /// Only one build runs at a time: a second call while m_Process is set shows a warning and
-        /// returns. Flags and timers are reset before that check.
+        /// returns. Flags and timers are reset after that check, so the running build keeps its own.
         /// </summary>
         public void LaunchProcess(string cwd, string cmd, string env, bool run_debugger, IntPtr eventHandle)
         {
             Logger.GetInstance().LogInfo1("Redirector.LaunchProcess - ENTER");
-            mRunDebugger = run_debugger;
-            mBuildCancelled = false;
             if (m_Process != null)
             {
                 Main.m_MainInstance.ShowMessageBox("Warning007", true);
                 return;
             }
+            mRunDebugger = run_debugger;
+            mBuildCancelled = false;
             Main.m_MainInstance.SetBuildID(0);
             stopWatch = new Stopwatch();
             stopWatch.Start();
@@ -472,6 +473,9 @@ namespace GalneNia
                     catch (IOException e)
                     {
                         Logger.GetInstance().LogError("Launcher.GetVSEnvironment: File Error:" + e.Message);
+                        // An incomplete batch file is not launched.
+                        batch.Close();
+                        throw;
                     }
                 }
                 batch.Close();

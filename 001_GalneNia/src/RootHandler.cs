@@ -644,6 +644,7 @@ namespace GalneNia
                 if (key != null)
                 {
                     string product_dir = (string)key.GetValue("InstallPath", "");
+                    key.Close();
                     if (product_dir != null && product_dir.Length > 0 && tmpDirName.StartsWith(product_dir.ToLower()))
                     {
                         return;

@@ -747,6 +747,7 @@ namespace GalneNia
                 {
                     eMakeDir = (string)key.GetValue("InstallPath", "");
                     Logger.GetInstance().LogInfo1("Launcher.GenerateCommandLine EmakeDir from reg=" + eMakeDir);
+                    key.Close();
                 }
                 if (CommandHandler.Is64Bit())
                 {

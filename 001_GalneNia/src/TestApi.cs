@@ -502,15 +502,21 @@ namespace GalneNia
 			    Logger.GetInstance().LogError("TestApi::SaveOutputPane: Unable to get open " + filename + ":" + ex.Message);	
 			    return false;
 		    }
-            // select everything and get the text
-            EnvDTE.TextSelection sel = output_window_pane.TextDocument.Selection;
-            // SelectAll changes the visible selection in the output pane, which is a side effect
-            // of reading its text.
-            sel.SelectAll();
-            sw.Write(sel.Text);
-            // The writer is closed only after a successful write. An exception from the selection
-            // or the write passes out of this method with the file still open.
-            sw.Close();
+            try
+            {
+                // select everything and get the text
+                EnvDTE.TextSelection sel = output_window_pane.TextDocument.Selection;
+                // SelectAll changes the visible selection in the output pane, which is a side
+                // effect of reading its text.
+                sel.SelectAll();
+                sw.Write(sel.Text);
+            }
+            finally
+            {
+                // An exception from the selection or the write still passes out of this method,
+                // with the file closed.
+                sw.Close();
+            }
             return true;
         }
         /// <summary>
