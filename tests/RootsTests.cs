@@ -8,6 +8,15 @@ namespace GalneNia.Tests
     [Collection("IDE")]
     public class RootsTests
     {
+        /// <summary>Writes C:/Sol/name/name.vcxproj with one Win32 configuration and the given body.</summary>
+        static void WriteProject(IdeRun ide, string name, string configuration, string body)
+        {
+            Directory.CreateDirectory(ide.In("C:/Sol/" + name));
+            File.WriteAllText(ide.In("C:/Sol/" + name + "/" + name + ".vcxproj"), "<Project xmlns=\"http://schemas.microsoft.com/developer/msbuild/2003\">" +
+                "<ItemGroup><ProjectConfiguration Include=\"" + configuration + "|Win32\"><Configuration>" + configuration + "</Configuration>" +
+                "<Platform>Win32</Platform></ProjectConfiguration></ItemGroup>" + body + "</Project>");
+        }
+
         [Fact]
         public void AcceleratedBuildGathersTheCppProjectsRootsAndTheToolchain()
         {
@@ -16,19 +25,13 @@ namespace GalneNia.Tests
             Directory.CreateDirectory(ide.In("C:/Inc2"));
             Directory.CreateDirectory(ide.In("C:/Sol/App/src"));
             File.WriteAllText(ide.In("C:/Sol/App/src/main.cpp"), "int main() { return 0; }\n");
-            File.WriteAllText(ide.In("C:/Sol/App/App.vcxproj"), "<Project xmlns=\"http://schemas.microsoft.com/developer/msbuild/2003\">" +
-                "<ItemGroup><ProjectConfiguration Include=\"Debug|Win32\"><Configuration>Debug</Configuration><Platform>Win32</Platform></ProjectConfiguration></ItemGroup>" +
-                "<PropertyGroup><IntDir>obj\\$(Configuration)\\</IntDir></PropertyGroup>" +
+            WriteProject(ide, "App", "Debug", "<PropertyGroup><IntDir>obj\\$(Configuration)\\</IntDir></PropertyGroup>" +
                 "<ItemDefinitionGroup><ClCompile><AdditionalIncludeDirectories>..\\..\\Inc</AdditionalIncludeDirectories></ClCompile></ItemDefinitionGroup>" +
-                "<ItemGroup><ClCompile Include=\"src\\main.cpp\" /></ItemGroup></Project>");
+                "<ItemGroup><ClCompile Include=\"src\\main.cpp\" /></ItemGroup>");
             // Lib builds its Release configuration in the solution's Debug; Old has no configuration for its x64.
-            Directory.CreateDirectory(ide.In("C:/Sol/Lib"));
-            Directory.CreateDirectory(ide.In("C:/Sol/Old"));
-            File.WriteAllText(ide.In("C:/Sol/Lib/Lib.vcxproj"), "<Project xmlns=\"http://schemas.microsoft.com/developer/msbuild/2003\">" +
-                "<ItemGroup><ProjectConfiguration Include=\"Release|Win32\"><Configuration>Release</Configuration><Platform>Win32</Platform></ProjectConfiguration></ItemGroup>" +
-                "<ItemDefinitionGroup><ClCompile><AdditionalIncludeDirectories>..\\..\\Inc2</AdditionalIncludeDirectories></ClCompile></ItemDefinitionGroup></Project>");
-            File.WriteAllText(ide.In("C:/Sol/Old/Old.vcxproj"), "<Project xmlns=\"http://schemas.microsoft.com/developer/msbuild/2003\">" +
-                "<ItemGroup><ProjectConfiguration Include=\"Debug|Win32\"><Configuration>Debug</Configuration><Platform>Win32</Platform></ProjectConfiguration></ItemGroup></Project>");
+            WriteProject(ide, "Lib", "Release",
+                "<ItemDefinitionGroup><ClCompile><AdditionalIncludeDirectories>..\\..\\Inc2</AdditionalIncludeDirectories></ClCompile></ItemDefinitionGroup>");
+            WriteProject(ide, "Old", "Debug", "");
             string guid = "{AAAAAAAA-0000-0000-0000-000000000001}", lib = "{AAAAAAAA-0000-0000-0000-000000000002}", old = "{AAAAAAAA-0000-0000-0000-000000000003}";
             File.WriteAllText(ide.In("C:/Sol/App.sln"), "Microsoft Visual Studio Solution File, Format Version 12.00\n" +
                 "Project(\"{8BC9CEB8-8B4A-11D0-8D11-00A0C91BC942}\") = \"App\", \"App\\App.vcxproj\", \"" + guid + "\"\nEndProject\n" +
