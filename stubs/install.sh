@@ -13,7 +13,7 @@ root=${1:-$repo/.install}
 mkdir -p "$root" && root=$(cd "$root" && pwd)
 
 dotnet build "$repo/stubs/buildtools/buildtools.csproj" -c Release -nologo -v q -o "$root/.build/buildtools"
-dotnet build "$repo/002_ObteTec/ObteTec.csproj" -c Release -nologo -v q -o "$root/.build/ObteTec"
+dotnet build "$repo/ObteTec/ObteTec.csproj" -c Release -nologo -v q -o "$root/.build/ObteTec"
 dotnet build "$repo/stubs/einsight/einsight.csproj" -c Release -nologo -v q -o "$root/.build/einsight"
 
 c=$(dirname "$root")/.windows/C:/Program\ Files\ \(x86\)

@@ -15,7 +15,7 @@ do
     fi
     args+=("$arg")
 done
-export MONO_IOMAP=all DEVENV_ADDINS="$repo/001_GalneNia/bin/Debug/net48"
+export MONO_IOMAP=all DEVENV_ADDINS="$repo/GalneNia/bin/Debug/net48"
 run=(mono "$repo/stubs/devenv/bin/Debug/net48/devenv.exe" "${args[@]}")
 if [ -z "${DISPLAY:-}" ]
 then

@@ -53,7 +53,7 @@ namespace GalneNia.Tests
             ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(Repo, "stubs/devenv/bin/Debug/net48/devenv.exe") + "\" " + Arguments);
             start.UseShellExecute = false;
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
-            start.EnvironmentVariables["DEVENV_ADDINS"] = Path.Combine(Repo, "001_GalneNia/bin/Debug/net48");
+            start.EnvironmentVariables["DEVENV_ADDINS"] = Path.Combine(Repo, "GalneNia/bin/Debug/net48");
             start.EnvironmentVariables["GALNENIA_TEST_SCRIPT"] = In("script.txt");
             start.EnvironmentVariables["GALNENIA_DEBUG_LEVEL"] = "3";
             start.EnvironmentVariables["GALNENIA_DEBUG_LOG"] = In("log.txt");

@@ -1,5 +1,5 @@
 // Stands in for three VCProjectEngine interfaces that the served VCProjectEngine 17.x no longer has;
-// 002_ObteTec only type-tests them.
+// ObteTec only type-tests them.
 namespace Microsoft.VisualStudio.VCProjectEngine
 {
     public interface VCWebDeploymentTool
