@@ -40,7 +40,7 @@ namespace GalneNia.Tests
             {
                 dialog.Show();
                 Assert.True(Find(dialog, "lblAsk").Right <= Find(dialog, "lblAskOnline").Left);
-                Assert.True(Find(dialog, "lblDocs").Right <= Find(dialog, "linkLabel1").Left);
+                Assert.True(Find(dialog, "lblDocs").Right <= Find(dialog, "lblDocsOnline").Left);
             }
         }
 

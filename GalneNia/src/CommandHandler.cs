@@ -957,10 +957,10 @@ namespace GalneNia
         {
             Logger.GetInstance().LogInfo1("ProcessEMakeConf - START");
 
-            string save_file = null;
-            save_file = Environment.GetEnvironmentVariable("EC_TEST_EMAKE_CONF");
+            string conf_file = null;
+            conf_file = Environment.GetEnvironmentVariable("EC_TEST_EMAKE_CONF");
 
-            if (save_file == null)
+            if (conf_file == null)
             {
                 Logger.GetInstance().LogInfo1("ProcessEMakeConf - filename == null");
 
@@ -983,18 +983,18 @@ namespace GalneNia
                     return false;
                 }
 
-                save_file = InstallPath + "\\i686_win32" + "\\conf\\emake.conf";
-                Logger.GetInstance().LogInfo1("ProcessEMakeConf - filename =" + save_file);
+                conf_file = InstallPath + "\\i686_win32" + "\\conf\\emake.conf";
+                Logger.GetInstance().LogInfo1("ProcessEMakeConf - filename =" + conf_file);
             }
 
-            if (!File.Exists(save_file))
+            if (!File.Exists(conf_file))
             {
                 Logger.GetInstance().LogInfo1("ProcessEMakeConf - emake.conf does not exist");
                 return false;
             }
 
-            Logger.GetInstance().LogInfo1("ProcessEMakeConf - reading" + save_file);
-            TextReader reader = new System.IO.StreamReader(save_file, Encoding.Default);
+            Logger.GetInstance().LogInfo1("ProcessEMakeConf - reading" + conf_file);
+            TextReader reader = new System.IO.StreamReader(conf_file, Encoding.Default);
             string line;
             while ((line = reader.ReadLine()) != null)
             {
@@ -1448,10 +1448,10 @@ namespace GalneNia
                 {
                     // The version shown comes from emake_largestack.exe next to emake.exe; if that
                     // file is absent the version stays empty.
-                    string emakeBetaPath = m_EmakePath.Replace("emake.exe", "emake_largestack.exe");
-                    if (File.Exists(emakeBetaPath))
+                    string emakeLargeStackPath = m_EmakePath.Replace("emake.exe", "emake_largestack.exe");
+                    if (File.Exists(emakeLargeStackPath))
                     {
-                        FileVersionInfo myFileVersionInfo = FileVersionInfo.GetVersionInfo(emakeBetaPath);
+                        FileVersionInfo myFileVersionInfo = FileVersionInfo.GetVersionInfo(emakeLargeStackPath);
                         m_EmakeVersion = myFileVersionInfo.ProductVersion;
                     }
                 }

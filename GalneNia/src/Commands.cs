@@ -512,13 +512,13 @@ namespace GalneNia
             {
                 object[] contextGUIDS = new object[] { };
 
-                string comandName = m_CommandPrefix + name;
+                string commandName = m_CommandPrefix + name;
                 try
                 {
                     // An existing registration is kept as is and the method returns, unless
                     // m_CleanCommands forces a delete and re-add. A failing lookup is swallowed,
                     // so the add still goes ahead.
-                    if (m_Commands2.Item(comandName, -1) != null)
+                    if (m_Commands2.Item(commandName, -1) != null)
                     {
                         if (m_CleanCommands)
                             DeleteCommand(name);

@@ -27,7 +27,7 @@ namespace GalneNia {
             this.okButton = new System.Windows.Forms.Button();
             this.grpResources = new System.Windows.Forms.GroupBox();
             this.lblDocs = new System.Windows.Forms.Label();
-            this.linkLabel1 = new System.Windows.Forms.LinkLabel();
+            this.lblDocsOnline = new System.Windows.Forms.LinkLabel();
             this.lblAsk = new System.Windows.Forms.Label();
             this.lblAskOnline = new System.Windows.Forms.LinkLabel();
             this.tableLayoutPanel1.SuspendLayout();
@@ -62,7 +62,7 @@ namespace GalneNia {
             // grpResources
             // 
             this.grpResources.Controls.Add(this.lblDocs);
-            this.grpResources.Controls.Add(this.linkLabel1);
+            this.grpResources.Controls.Add(this.lblDocsOnline);
             this.grpResources.Controls.Add(this.lblAsk);
             this.grpResources.Controls.Add(this.lblAskOnline);
             this.grpResources.Dock = System.Windows.Forms.DockStyle.Fill;
@@ -83,16 +83,16 @@ namespace GalneNia {
             this.lblDocs.Text = "Online Documentation:";
             this.lblDocs.Click += new System.EventHandler(this.lblDocs_Click);
             // 
-            // linkLabel1
+            // lblDocsOnline
             // 
-            this.linkLabel1.AutoSize = true;
-            this.linkLabel1.Location = new System.Drawing.Point(167, 63);
-            this.linkLabel1.Name = "linkLabel1";
-            this.linkLabel1.Size = new System.Drawing.Size(119, 13);
-            this.linkLabel1.TabIndex = 2;
-            this.linkLabel1.TabStop = true;
-            this.linkLabel1.Text = "docs.vendor.example";
-            this.linkLabel1.LinkClicked += new System.Windows.Forms.LinkLabelLinkClickedEventHandler(this.linkLabel1_LinkClicked);
+            this.lblDocsOnline.AutoSize = true;
+            this.lblDocsOnline.Location = new System.Drawing.Point(167, 63);
+            this.lblDocsOnline.Name = "lblDocsOnline";
+            this.lblDocsOnline.Size = new System.Drawing.Size(119, 13);
+            this.lblDocsOnline.TabIndex = 2;
+            this.lblDocsOnline.TabStop = true;
+            this.lblDocsOnline.Text = "docs.vendor.example";
+            this.lblDocsOnline.LinkClicked += new System.Windows.Forms.LinkLabelLinkClickedEventHandler(this.lblDocsOnline_LinkClicked);
             // 
             // lblAsk
             // 
@@ -148,6 +148,6 @@ namespace GalneNia {
         private System.Windows.Forms.LinkLabel lblAskOnline;
         private System.Windows.Forms.Label lblAsk;
         private System.Windows.Forms.Label lblDocs;
-        private System.Windows.Forms.LinkLabel linkLabel1;
+        private System.Windows.Forms.LinkLabel lblDocsOnline;
     }
 }

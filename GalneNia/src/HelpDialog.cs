@@ -29,7 +29,7 @@ namespace GalneNia
             Process.Start("http://ask.vendor.example");
         }
 
-        private void linkLabel1_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
+        private void lblDocsOnline_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
             Process.Start("https://docs.vendor.example/docs/accelerator/latest/");
         }

@@ -379,7 +379,7 @@ namespace GalneNia
         /// A single failure prints one FAILED line. Lines already printed before it stay in the
         /// pane.
         /// </summary>
-        public void PrintProperties(String category, String sub_catgeory)
+        public void PrintProperties(String category, String sub_category)
         {
             Logger.GetInstance().LogInfo1("Main.PrintProperties - ENTER");
 
@@ -387,9 +387,9 @@ namespace GalneNia
             {
                 m_OutputWindowPane.OutputString
                     ("Print properties [" +
-                    category + ":" + sub_catgeory + "]" +
+                    category + ":" + sub_category + "]" +
                     Environment.NewLine);
-                Properties p = m_DTE.get_Properties(category, sub_catgeory);
+                Properties p = m_DTE.get_Properties(category, sub_category);
                 // EnvDTE Properties are indexed from 1, so the loop runs from 1 to Count
                 // inclusive.
                 for (int i = 1; i <= p.Count; i++)
@@ -402,7 +402,7 @@ namespace GalneNia
             catch
             {
                 m_OutputWindowPane.OutputString
-                    ("FAILED - Print properties [" + category + ":" + sub_catgeory + "]" + Environment.NewLine);
+                    ("FAILED - Print properties [" + category + ":" + sub_category + "]" + Environment.NewLine);
             }
             Logger.GetInstance().LogInfo1("Main.PrintProperties - EXIT");
         }

@@ -20,7 +20,7 @@ namespace GalneNia
         private Label lblQuery;
         private Button btnNo;
         private Button btnYes;
-        private Label label1;
+        private Label lblProjects;
         private ListBox lstRoots;
 
         public QueryWithPrompt(string title, string query, string listbox, string tooltip)
@@ -67,7 +67,7 @@ namespace GalneNia
             this.btnNo = new System.Windows.Forms.Button();
             this.chkDontShowAgain = new System.Windows.Forms.CheckBox();
             this.btnYes = new System.Windows.Forms.Button();
-            this.label1 = new System.Windows.Forms.Label();
+            this.lblProjects = new System.Windows.Forms.Label();
             this.splitContainer1.Panel1.SuspendLayout();
             this.splitContainer1.Panel2.SuspendLayout();
             this.splitContainer1.SuspendLayout();
@@ -160,14 +160,14 @@ namespace GalneNia
             this.btnYes.Text = "&Yes";
             this.btnYes.UseVisualStyleBackColor = true;
             // 
-            // label1
+            // lblProjects
             // 
-            this.label1.AutoSize = true;
-            this.label1.Location = new System.Drawing.Point(18, 207);
-            this.label1.Name = "label1";
-            this.label1.Size = new System.Drawing.Size(48, 13);
-            this.label1.TabIndex = 13;
-            this.label1.Text = "Projects:";
+            this.lblProjects.AutoSize = true;
+            this.lblProjects.Location = new System.Drawing.Point(18, 207);
+            this.lblProjects.Name = "lblProjects";
+            this.lblProjects.Size = new System.Drawing.Size(48, 13);
+            this.lblProjects.TabIndex = 13;
+            this.lblProjects.Text = "Projects:";
             // 
             // QueryWithPrompt
             // 
@@ -175,7 +175,7 @@ namespace GalneNia
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(414, 181);
             this.Controls.Add(this.splitContainer1);
-            this.Controls.Add(this.label1);
+            this.Controls.Add(this.lblProjects);
             this.MaximizeBox = false;
             this.MinimizeBox = false;
             this.MinimumSize = new System.Drawing.Size(430, 220);

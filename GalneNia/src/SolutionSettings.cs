@@ -629,27 +629,27 @@ namespace GalneNia
             {
                 // Before ecVS150 the tools path comes from the MSBuild ToolsVersions registry key.
                 // ecVS110 shares the 4.0 tools version with ecVS100.
-                string khmz_msbuild_tools = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\MSBuild\ToolsVersions\";
+                string hklm_msbuild_tools = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\MSBuild\ToolsVersions\";
                 switch (version)
                 {
                     case Main.vs_versions.ecVS90:
-                        khmz_msbuild_tools += @"3.5";
+                        hklm_msbuild_tools += @"3.5";
                         break;
 
                     case Main.vs_versions.ecVS100:
-                        khmz_msbuild_tools += @"4.0";
+                        hklm_msbuild_tools += @"4.0";
                         break;
 
                     case Main.vs_versions.ecVS110:
-                        khmz_msbuild_tools += @"4.0";
+                        hklm_msbuild_tools += @"4.0";
                         break;
 
                     case Main.vs_versions.ecVS120:
-                        khmz_msbuild_tools += @"12.0";
+                        hklm_msbuild_tools += @"12.0";
                         break;
 
                     case Main.vs_versions.ecVS140:
-                        khmz_msbuild_tools += @"14.0";
+                        hklm_msbuild_tools += @"14.0";
                         break;
                 }
                 // VS 2013-16 offers 32 and 64-bit MSBuild.exe; we want the former.
@@ -657,11 +657,11 @@ namespace GalneNia
                 {
                     // The 32-bit value may hold a $(Registry:...) indirection instead of a plain
                     // path, so it is passed through Evaluate.
-                    msBuildDir = Evaluate((string)Registry.GetValue(khmz_msbuild_tools, "MSBuildToolsPath32", null));
+                    msBuildDir = Evaluate((string)Registry.GetValue(hklm_msbuild_tools, "MSBuildToolsPath32", null));
                 }
                 else
                 {
-                    msBuildDir = (string)Registry.GetValue(khmz_msbuild_tools, "MSBuildToolsPath", null);
+                    msBuildDir = (string)Registry.GetValue(hklm_msbuild_tools, "MSBuildToolsPath", null);
                 }
             }
             else

@@ -106,7 +106,7 @@ namespace GalneNia
         /// Asks the installer's locator tool for the install folder and caches the first
         /// "installationPath:" it prints. Later calls return the cache whatever version they pass.
         /// </summary>
-        String GetVSInstallDir(int mVersion)
+        String GetVSInstallDir(int version)
         {
             if (mVisualStudioLocation.Length > 0) return mVisualStudioLocation;
             Process vswhere = new Process();
@@ -115,7 +115,7 @@ namespace GalneNia
             vswhere.StartInfo.CreateNoWindow = true;
             vswhere.StartInfo.FileName = Environment.GetEnvironmentVariable("PROGRAMFILES(x86)") + "\\Microsoft Visual Studio\\Installer\\vswhere.exe";
             vswhere.StartInfo.Arguments = "-version ";
-            switch (mVersion)
+            switch (version)
             {
                 case 150:
                     vswhere.StartInfo.Arguments += " [15.0,16.0]";
@@ -149,16 +149,16 @@ namespace GalneNia
         /// Versions below 120 have no result. 120 and 140 read MSBuildToolsPath32 from the
         /// registry. 150 and 160 build the path under the IDE install folder.
         /// </summary>
-        String GetMsBuildDir(int mVersion)
+        String GetMsBuildDir(int version)
         {
             String value = null;
 
-            if (mVersion < 120) return null;
-            Logger.GetInstance().LogInfo1("GetMsBuildDir for version "+ mVersion);
-            if (mVersion < 150) // before VS 2017
+            if (version < 120) return null;
+            Logger.GetInstance().LogInfo1("GetMsBuildDir for version "+ version);
+            if (version < 150) // before VS 2017
             {
                 String location = "HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\MSBuild\\ToolsVersions\\";
-                switch (mVersion)
+                switch (version)
                 {
                     case 120:
                         location += "12.0";
@@ -175,12 +175,12 @@ namespace GalneNia
             }
             else  // VS version is 2017 (15.0) or 2019 (16.0)
             {
-                String vs_install_location = GetVSInstallDir(mVersion);
-                if (mVersion == 150)
+                String vs_install_location = GetVSInstallDir(version);
+                if (version == 150)
                 {
                     value = vs_install_location + "\\MSBuild\\15.0\\Bin";
                 }
-                else if (mVersion ==160)
+                else if (version ==160)
                 {
                     value = vs_install_location + "\\MSBuild\\Current\\Bin";
                 }
@@ -232,7 +232,7 @@ namespace GalneNia
             Logger.GetInstance().LogInfo1("GetVisualStudioInstallationPath - START");
 
             String full_path = null;
-            String lib = "";
+            String location = "";
             String version = vs_version;
             if (version.Length == 0)
             {
@@ -240,10 +240,10 @@ namespace GalneNia
                 return "";
             }
             String arch= is64bit ? "Wow6432Node\\" : "";
-            lib = "HKEY_LOCAL_MACHINE\\SOFTWARE\\" + arch + "Microsoft\\VisualStudio\\" +
+            location = "HKEY_LOCAL_MACHINE\\SOFTWARE\\" + arch + "Microsoft\\VisualStudio\\" +
                 version + "\\";
             // check if VisualStudioInstalled
-            full_path = (String)Registry.GetValue(lib, "InstallDir", null);
+            full_path = (String)Registry.GetValue(location, "InstallDir", null);
             if (full_path == null)
             {
                 Logger.GetInstance().LogError("Unable to get Visual Studio installation path");

@@ -462,11 +462,11 @@ namespace ObteTec
 					continue;
 				}
 
-				var libraian_tool = _tool as VCLibrarianTool;
-				if (libraian_tool != null)
+				var librarian_tool = _tool as VCLibrarianTool;
+				if (librarian_tool != null)
 				{
 					mField = "Librarian";
-					GetVCLibrarianToolProperties(libraian_tool);
+					GetVCLibrarianToolProperties(librarian_tool);
 					continue;
 				}
 
