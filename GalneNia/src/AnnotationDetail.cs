@@ -38,7 +38,6 @@ namespace GalneNia
         public override string ToString()
         {
             string returnValue = "";
-            AnnotationDetail ev = this.GetEnvironmentAnno();
 
             if (this.Basic)
             {

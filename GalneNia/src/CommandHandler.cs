@@ -478,7 +478,7 @@ namespace GalneNia
             int status = 1;
             try
             {
-                status = projectConfig.StartUpToDateCheck((IVsOutputWindowPane)null, (uint)0);
+                status = projectConfig.StartUpToDateCheck(null, 0);
             }
             catch (Exception ex)
             {
@@ -494,8 +494,6 @@ namespace GalneNia
         /// </summary>
         public void GetRoots(object sender, DoWorkEventArgs e)
         {
-            mSuccess = false;
-
             mSuccess = mRootHandler.AddSolutionRoots( mWorker, mProgressDialog);
         }
 
@@ -721,7 +719,6 @@ namespace GalneNia
         {
             // Drops any previous worker without disposing it. InProgress treats a non-null mWorker
             // as a build in progress until completion clears it.
-            mWorker = null;
             mWorker = new BackgroundWorker();
             mWorker.WorkerSupportsCancellation = true;
 
@@ -957,8 +954,7 @@ namespace GalneNia
         {
             Logger.GetInstance().LogInfo1("ProcessEMakeConf - START");
 
-            string conf_file = null;
-            conf_file = Environment.GetEnvironmentVariable("EC_TEST_EMAKE_CONF");
+            string conf_file = Environment.GetEnvironmentVariable("EC_TEST_EMAKE_CONF");
 
             if (conf_file == null)
             {
@@ -1032,8 +1028,7 @@ namespace GalneNia
             }
             
             // Check environment
-            string env = "";
-            env = Environment.GetEnvironmentVariable("EMAKE_CM");
+            string env = Environment.GetEnvironmentVariable("EMAKE_CM");
             if ( env != null && env.Length > 0 )
             {
                 Logger.GetInstance().LogInfo1("BuildIsAccelerated because CM is set in EMAKE_CM");
@@ -1350,7 +1345,7 @@ namespace GalneNia
 
             try
             {
-                if (!(rk == null))
+                if (rk != null)
                 {
                     m_InsightPath = (string)rk.GetValue("ElectricInsightInstallDir", "");
                     if (m_InsightPath != null && m_InsightPath.Length > 0)
@@ -1405,7 +1400,7 @@ namespace GalneNia
             // If not in registry try path
             try
             {
-                if (!(rk == null))
+                if (rk != null)
                 {
                     m_EmakePath = (string)rk.GetValue("InstallPath", "");
                     if (m_EmakePath != null && m_EmakePath.Length > 0)

@@ -102,11 +102,11 @@ namespace GalneNia
             try
             {
                 // Bar 1 is the fallback when no bar named "MenuBar" is found.
-                m_MainMenuCommandBar = ((_CommandBars)((CommandBars)((_DTE)m_DTE).CommandBars))["MenuBar"];
+                m_MainMenuCommandBar = m_CommandBars["MenuBar"];
             }
             catch
             {
-                m_MainMenuCommandBar = ((_CommandBars)((CommandBars)((_DTE)m_DTE).CommandBars))[1];
+                m_MainMenuCommandBar = m_CommandBars[1];
                 Logger.GetInstance().LogError("Error: Getting menuBar");
             }
 
@@ -238,7 +238,7 @@ namespace GalneNia
 
             try
             {
-                m_Toolbar = ((_CommandBars)m_CommandBars).Add(Main.m_MainInstance.GetObteTecName(), MsoBarPosition.msoBarTop, System.Type.Missing, true);
+                m_Toolbar = m_CommandBars.Add(Main.m_MainInstance.GetObteTecName(), MsoBarPosition.msoBarTop, System.Type.Missing, true);
                 m_CommandBarList.Add(m_Toolbar);
             }
             catch (Exception e)
@@ -252,13 +252,13 @@ namespace GalneNia
             // Several bars can be named "Project". The last one that has a control named "Build"
             // wins. If none has one, projectIndex stays 0, and the lookup below falls back to bar
             // 1 when index 0 fails.
-            for (int i = 1; i <= ((_CommandBars)((CommandBars)((_DTE)m_DTE).CommandBars)).Count; i++)
+            for (int i = 1; i <= m_CommandBars.Count; i++)
             {
-                if (((_CommandBars)((CommandBars)((_DTE)m_DTE).CommandBars))[i].Name == "Project")
+                if (m_CommandBars[i].Name == "Project")
                 {
                     try
                     {
-                        if (((_CommandBars)((CommandBars)((_DTE)m_DTE).CommandBars))[i].Controls[m_Build] != null)
+                        if (m_CommandBars[i].Controls[m_Build] != null)
                         {
                             projectIndex = i;
                         }
@@ -273,12 +273,12 @@ namespace GalneNia
             CommandBar _solutionCommandBar;
             try
             {
-                _solutionCommandBar = ((_CommandBars)((CommandBars)((_DTE)m_DTE).CommandBars))["Solution"];
+                _solutionCommandBar = m_CommandBars["Solution"];
             }
             catch
             {
                 Logger.GetInstance().LogError("Error: getting menu solution"); 
-                _solutionCommandBar = ((_CommandBars)((CommandBars)((_DTE)m_DTE).CommandBars))[1];
+                _solutionCommandBar = m_CommandBars[1];
             }
 
 
@@ -287,24 +287,24 @@ namespace GalneNia
             CommandBar _projectCommandBar;
             try
             {
-                _projectCommandBar = ((_CommandBars)((CommandBars)((_DTE)m_DTE).CommandBars))[projectIndex];
+                _projectCommandBar = m_CommandBars[projectIndex];
             }
             catch
             {
                 Logger.GetInstance().LogInfo1("Error: menu project");
-                _projectCommandBar = ((_CommandBars)((CommandBars)((_DTE)m_DTE).CommandBars))[1];
+                _projectCommandBar = m_CommandBars[1];
             }
 
             // Find IDE multisolution menu
             CommandBar _multiCommandBar;
             try
             {
-                _multiCommandBar = ((_CommandBars)((CommandBars)((_DTE)m_DTE).CommandBars))["Cross Project Multi Project"];
+                _multiCommandBar = m_CommandBars["Cross Project Multi Project"];
             }
             catch
             {
                 Logger.GetInstance().LogInfo1("Error: menu Multi-project");
-                _multiCommandBar = ((_CommandBars)((CommandBars)((_DTE)m_DTE).CommandBars))[1];
+                _multiCommandBar = m_CommandBars[1];
             }
 
             //
@@ -599,7 +599,7 @@ namespace GalneNia
 
             try
             {
-                CommandBar _commandBar = ((_CommandBars)((CommandBars)((_DTE)m_DTE).CommandBars))[commandbar];
+                CommandBar _commandBar = m_CommandBars[commandbar];
                 if (_commandBar != null)
                 {
                     _commandBar.Delete();
@@ -740,7 +740,7 @@ namespace GalneNia
             {
                 // Break mode shows the Continue caption, and any other mode shows Start Debugging.
                 // The mode is read for each control.
-                if (((_DTE)m_DTE).Debugger.CurrentMode == dbgDebugMode.dbgBreakMode)
+                if (m_DTE.Debugger.CurrentMode == dbgDebugMode.dbgBreakMode)
                 {
                     Logger.GetInstance().LogInfo1("m_StartDebuggingControls -Continue");
                     _commandBarControl.Caption = m_ContinueCaption;
@@ -861,7 +861,7 @@ namespace GalneNia
                 if (caption == m_SettingsCaption)
                 {
                     // Settings does not depend on whether a build is running.
-                    enable = (((_DTE)m_DTE).Solution.IsOpen && Main.m_MainInstance.IsOpen());
+                    enable = (m_DTE.Solution.IsOpen && Main.m_MainInstance.IsOpen());
                 }
                 else if (caption == m_CancelCaption)
                 {
@@ -879,13 +879,13 @@ namespace GalneNia
                     {
                         // Build, Rebuild and Clean are always enabled if
                         // the solution is open and eMake options are ok
-                        enable = (((_DTE)m_DTE).Solution.IsOpen && Main.m_MainInstance.IsOpen());
+                        enable = (m_DTE.Solution.IsOpen && Main.m_MainInstance.IsOpen());
                     }
                     else
                     {
                         // Specific project related commands (Start Debugging, Build, Rebuild and Clean [Project])
                         // are enabled if a selection is made and the solution is open and eMake options are ok
-                        enable = (m_CommandHandler.GetSelectedProjects().Count > 0 && (((_DTE)m_DTE).Solution.IsOpen && Main.m_MainInstance.IsOpen()));
+                        enable = (m_CommandHandler.GetSelectedProjects().Count > 0 && (m_DTE.Solution.IsOpen && Main.m_MainInstance.IsOpen()));
                     }
                 }
 
@@ -1194,10 +1194,10 @@ namespace GalneNia
                 {
                     // This overwrites any incoming status. Enabled is added only when the handler
                     // allows the command.
-                    status = (vsCommandStatus)vsCommandStatus.vsCommandStatusSupported;
+                    status = vsCommandStatus.vsCommandStatusSupported;
                     if (m_CommandHandler.IsEnabled(command))
                     {
-                        status |= (vsCommandStatus)vsCommandStatus.vsCommandStatusEnabled;
+                        status |= vsCommandStatus.vsCommandStatusEnabled;
                     }
                 }
             }

@@ -84,7 +84,7 @@ namespace GalneNia
             // process.
             string text = p.StandardOutput.ReadToEnd();
             Console.Write(text);
-            sw.Write(text.ToString());
+            sw.Write(text);
             sw.Close();
             p.WaitForExit();
             return true;
@@ -105,7 +105,6 @@ namespace GalneNia
                 temp += "\\outputec.log";
                 p.StartInfo.Arguments = temp;
                 p.Start();
-                StreamReader output = p.StandardOutput;
                 p.Close();
             }
         }

@@ -40,7 +40,7 @@ namespace GalneNia
 
         public void SetDebugLevel(int debugLevel)
         {
-            m_DebugLevel = Convert.ToInt32(debugLevel);
+            m_DebugLevel = debugLevel;
             // Clearing m_DebugLog sends output from now on to the output pane, not the file.
             m_DebugLog = null;
             if (m_LogWindowPane == null)

@@ -783,11 +783,11 @@ namespace GalneNia
         public void SetSolutionSettingsFileName()
         {
             Logger.GetInstance().LogInfo1("Main.SetSolutionSettingsFileName - ENTER");
-            if (((EnvDTE._Solution)((EnvDTE._DTE)m_DTE).Solution).FullName.Length > 0)
+            if (m_DTE.Solution.FullName.Length > 0)
             {
                 // The settings file sits beside the solution, for example "C:\src\App.sln" becomes
                 // "C:\src\App.sln.ecd".
-                m_SettingsFileName = ((EnvDTE._Solution)((EnvDTE._DTE)m_DTE).Solution).FullName + ".ecd";
+                m_SettingsFileName = m_DTE.Solution.FullName + ".ecd";
             }
             else
             {
@@ -847,7 +847,7 @@ namespace GalneNia
         public string GetLegacySolutionSettingsFileName()
         {
             Logger.GetInstance().LogInfo1("Main.GetLegacySolutionSettingsFileName - ENTER");
-            string name = ((EnvDTE._Solution)((EnvDTE._DTE)m_DTE).Solution).FullName;
+            string name = m_DTE.Solution.FullName;
             if (name.EndsWith(".sln"))
             {
                 // Only a case-sensitive ".sln" suffix is accepted, for example "C:\src\App.sln"

@@ -65,7 +65,7 @@ namespace GalneNia
                 OutputString("Warning: process did not exit after 10 seconds", true);
             }
 
-            double t = (double)stopWatch.ElapsedTicks / (double)Stopwatch.Frequency;
+            double t = (double)stopWatch.ElapsedTicks / Stopwatch.Frequency;
             string s = string.Format("{0:F3}", t);
             Logger.GetInstance().LogInfo1("Waited " + s + "s for the process to stop.");
 
@@ -147,8 +147,7 @@ namespace GalneNia
             string[] lines = data.Split('\n');
             foreach (string line in lines)
             {
-                int i = 0;
-                i = line.IndexOf("ERROR EC");
+                int i = line.IndexOf("ERROR EC");
                 if (i >= 0)
                 {
                     // "ERROR EC".Length - 2 backs the start up to the "EC" prefix, so the list
@@ -273,7 +272,7 @@ namespace GalneNia
                             {
                                 // A linker message has no source path, so the solution file name
                                 // without its extension stands in as the entry's file.
-                                filename = ((EnvDTE._Solution)Main.m_MainInstance.GetDTE().Solution).FileName;
+                                filename = Main.m_MainInstance.GetDTE().Solution.FileName;
                                 int eloc = filename.LastIndexOf('.');
                                 if (eloc >= 0)
                                 {
@@ -456,7 +455,7 @@ namespace GalneNia
                         // env holds caller-supplied batch lines placed before the command runs.
                         Main.AddText(batch, env + System.Environment.NewLine);
                         Main.AddText(batch, "rem CD into solution directory" + System.Environment.NewLine);
-                        string sol = ((EnvDTE._Solution)Main.m_MainInstance.GetDTE().Solution).FullName;
+                        string sol = Main.m_MainInstance.GetDTE().Solution.FullName;
                         int loc = sol.LastIndexOf('\\');
                         if (loc >= 0)
                         {

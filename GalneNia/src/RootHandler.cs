@@ -174,7 +174,7 @@ namespace GalneNia
 
         public int GetNumberOfItems(ProjectItem p)
         {
-            int n = (int)p.FileCount;
+            int n = p.FileCount;
             if (p.ProjectItems == null)
             {
                 return n;

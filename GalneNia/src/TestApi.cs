@@ -93,7 +93,7 @@ namespace GalneNia
                 // anywhere in the script, before or after the commands it affects, keeps the IDE
                 // open.
                 Logger.GetInstance().LogInfo1("Closing Visual Studio");
-                ((_DTE)m_DTE).Quit();
+                m_DTE.Quit();
             }
             Logger.GetInstance().LogInfo1("TestApi::INIT DONE");
 
@@ -134,9 +134,9 @@ namespace GalneNia
 
             // The solution object is kept here, and CloseSolution relies on this field. Closing is
             // skipped if no OpenSolution command came first.
-            mSolution = ((_DTE)m_DTE).Solution;
+            mSolution = m_DTE.Solution;
 
-            ((_Solution)mSolution).Open(filename);
+            mSolution.Open(filename);
 
             if (!WaitForOpen())
             {
@@ -157,7 +157,7 @@ namespace GalneNia
             Logger.GetInstance().LogInfo1("TestApi::CloseSolution");
             if (mSolution != null)
             {
-                ((_Solution)mSolution).Close(false);
+                mSolution.Close(false);
             }
             else
             {
@@ -179,7 +179,7 @@ namespace GalneNia
                     Logger.GetInstance().LogInfo1("Error: BuildSolution: Solution not open");
                     return false;
                 }
-            ((_Solution)mSolution).SolutionBuild.Build(true);
+            mSolution.SolutionBuild.Build(true);
             Logger.GetInstance().LogInfo1("TestApi::BuildSolution DONE");
             return true;
         }
@@ -215,7 +215,7 @@ namespace GalneNia
                     Logger.GetInstance().LogInfo1("Error: CleanSolution: Solution not open");
                     return false;
                 }
-            ((_Solution)mSolution).SolutionBuild.Clean(true);
+            mSolution.SolutionBuild.Clean(true);
             Logger.GetInstance().LogInfo1("TestApi::CleanSolution DONE");
             return true;
         }
@@ -274,7 +274,7 @@ namespace GalneNia
                 {
                     Logger.GetInstance().LogInfo1("Execute command '" + command + "' attempt " + i);
 
-                    ((_DTE)m_DTE).ExecuteCommand(command, args);
+                    m_DTE.ExecuteCommand(command, args);
                     // In unit-test mode, the command counts as launched without checking for a
                     // launcher.
                     if (Main.m_MainInstance.getUnitTesting() || Main.m_MainInstance.GetCommands().GetLauncher() != null)

@@ -94,7 +94,7 @@ namespace ObteTec
 
         private string getProjectConfig(string projectName, bool platform_only = false)
         {
-			var SolutionBuild = ((_Solution)mDTE.Solution).SolutionBuild;
+			var SolutionBuild = mDTE.Solution.SolutionBuild;
 			var Configurations = SolutionBuild.SolutionConfigurations;
 
 			var active = SolutionBuild.ActiveConfiguration;
