@@ -137,22 +137,22 @@ namespace GalneNia
 
         public void LogError(string message)
         {
-            LogEvent(message, 1);
+            LogEvent(message, (int)LEVEL.LOG_ERRORS);
         }
 
         public void LogWarning(string message)
         {
-            LogEvent(message, 2);
+            LogEvent(message, (int)LEVEL.LOG_WARNINGS);
         }
 
         public void LogInfo1(string message)
         {
-            LogEvent(message, 3);
+            LogEvent(message, (int)LEVEL.LOG_INFO1);
         }
 
         public void LogInfo2(string message)
         {
-            LogEvent(message, 4);
+            LogEvent(message, (int)LEVEL.LOG_INFO2);
         }
 
         private void LogEvent(string message, int level)
