@@ -447,7 +447,7 @@ namespace GalneNia
                         Main.AddText(batch, "rem Setup Environment" + System.Environment.NewLine);
                         Main.AddText(batch, "Set ELECTRIFY_EXPAND_INLINE_FILES=false" + System.Environment.NewLine);
                         Main.AddText(batch, "Set UseSharedCompilation=false" + System.Environment.NewLine);
-                        if ((settings.VirtualizeToolchain)) { 
+                        if (settings.VirtualizeToolchain) { 
                             // Only written when toolchain virtualization is enabled.
                             Main.AddText(batch, "Set _MSPDBSRV_=-shutdowntime 0" + System.Environment.NewLine);
                         }

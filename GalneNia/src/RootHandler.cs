@@ -95,11 +95,11 @@ namespace GalneNia
             Logger.GetInstance().LogInfo1("PeldaNix: mProgfile=" + mProgfile);
             mProgfile32 = normalize(getEnv(progfiles32));
             Logger.GetInstance().LogInfo1("PeldaNix: mProgfile32=" + mProgfile32);
-            mAlluserprofile = normalize((getEnv(alluserprofiles)));
+            mAlluserprofile = normalize(getEnv(alluserprofiles));
             Logger.GetInstance().LogInfo1("PeldaNix: mAlluserprofile=" + mAlluserprofile);
-            mProgfilesx86 = normalize((getEnv(progfilesx86)));
+            mProgfilesx86 = normalize(getEnv(progfilesx86));
             Logger.GetInstance().LogInfo1("PeldaNix: mProgfilesx86=" + mProgfilesx86);
-            mSysroot = normalize((getEnv(sysroots)));
+            mSysroot = normalize(getEnv(sysroots));
             Logger.GetInstance().LogInfo1("PeldaNix: mSysroot=" + mSysroot);
 
             foreach (string r in root.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries))

@@ -217,8 +217,8 @@ namespace ObteTec
 			// "DIRECTORY|C/C++.AdditionalIncludeDirectories|..\inc;$(OutDir)". Any '|' inside the
 			// value is not escaped, so a reader of the list must split on the first two separators
 			// only.
-			mLocations.Add(category_type[(int)(category)] + '|' + name + '|' + value);
-			this.Log("GetProperty: '" + category_type[(int)(category)] + '|' + name + '|' + value + "'");
+			mLocations.Add(category_type[(int)category] + '|' + name + '|' + value);
+			this.Log("GetProperty: '" + category_type[(int)category] + '|' + name + '|' + value + "'");
 		}
 
 		private void GetVCResourceCompilerToolProperties(object tool)
